@@ -1,0 +1,897 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.Support;
+using Newtonsoft.Json.Linq;
+
+namespace SOLNOTEC.Devices
+{
+    public partial class SOLNOTECIntelliFire : SOLNOTECBaseActions
+    {
+        public const string cSearch = "IFT-search";
+        public const int cSearchPort = 3785;
+        public const int cReplyPort = 55555;
+        public const int cSearchEvery = 10;
+        public const int cSearchSoon = 4;
+        public const int cReadAfter = 2;
+        public const int cPushGap = 10;
+
+        public Action<string> onSaved;
+
+        private bool ready;
+        private bool loginReported;
+        private int pollCount;
+        private IntelliFireCloud cloud = new IntelliFireCloud();
+        private string cloudAddress = string.Empty;
+        private int discoveryTime = cSearchSoon;
+        private int missedLimit = cReadAfter;
+        private bool pushEnabled = true;
+        private string cloudUserId = string.Empty;
+        private string savedState = string.Empty;
+
+        private readonly object sync = new object();
+        private readonly object searchSync = new object();
+        private readonly List<IntelliFireFireplace> fireplaceList = new List<IntelliFireFireplace>();
+        private readonly List<SOLNOTECHttp> requests = new List<SOLNOTECHttp>();
+        private readonly HashSet<string> pushing = new HashSet<string>();
+        private readonly HashSet<string> announced = new HashSet<string>();
+        private readonly ManualResetEvent stopping = new ManualResetEvent(false);
+        private readonly SOLNOTECPolling polling = new SOLNOTECPolling();
+
+        private List<string> fixedAddresses = new List<string>();
+        private string login = string.Empty;
+
+        public SOLNOTECIntelliFire()
+        {
+            polling.onTimedout = poll;
+            polling.backoffMaximum = 300;
+        }
+
+        public List<IntelliFireFireplace> Fireplaces
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return fireplaceList.ToList();
+                }
+            }
+        }
+
+        public IntelliFireCloud Cloud => cloud;
+
+        private void setCloud(IntelliFireCloud b)
+        {
+            cloud = b;
+        }
+
+        public string cloudUrl
+        {
+            get
+            {
+                return cloudAddress;
+            }
+            set
+            {
+                cloudAddress = value;
+            }
+        }
+
+        public int discoverySeconds
+        {
+            get
+            {
+                return discoveryTime;
+            }
+            set
+            {
+                discoveryTime = value;
+            }
+        }
+
+        public int missedPolls
+        {
+            get
+            {
+                return missedLimit;
+            }
+            set
+            {
+                missedLimit = value;
+            }
+        }
+
+        public bool usePush
+        {
+            get
+            {
+                return pushEnabled;
+            }
+            set
+            {
+                pushEnabled = value;
+            }
+        }
+
+        public string userId => cloudUserId;
+
+        private void setUserId(string b)
+        {
+            cloudUserId = b;
+        }
+
+        public string saved => savedState;
+
+        private void setSaved(string b)
+        {
+            savedState = b;
+        }
+
+        public override void Dispose()
+        {
+            onConsole?.Invoke(ai.im(389864265));
+
+            try
+            {
+                stopping.Set();
+                polling.Dispose();
+
+                lock (requests)
+                {
+                    foreach (SOLNOTECHttp request in requests)
+                    {
+                        request.Dispose();
+                    }
+
+                    requests.Clear();
+                }
+
+                Cloud.Dispose();
+
+                foreach (IntelliFireFireplace fireplace in Fireplaces)
+                {
+                    fireplace.dyh();
+                }
+
+                isLinked = false;
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389864265), ex);
+            }
+        }
+
+        public void setConsole(Action<string> console)
+        {
+            onConsole = console;
+            onConsole?.Invoke(ai.im(389864232));
+            polling.onConsole = console;
+            Cloud.setConsole(console);
+
+            foreach (IntelliFireFireplace fireplace in Fireplaces)
+            {
+                fireplace.aeh(console);
+            }
+        }
+
+        public void Link(string username, string password, IEnumerable<string> addresses = null, string saved = "")
+        {
+            onConsole?.Invoke(ai.im(389864206) + username + ai.im(389863656));
+
+            try
+            {
+                onBegin?.Invoke();
+                login = (username ?? string.Empty).Trim();
+                loginReported = false;
+                Cloud.onException = onException;
+                Cloud.Link(login, password, cloudUrl);
+
+                List<string> diagnosticAddresses = (addresses ?? new string[0])
+                    .Select(bb.acj.acv)
+                    .Where(bb.acj.dya)
+                    .Distinct()
+                    .ToList();
+
+                foreach (string address in diagnosticAddresses.Where(bb.acj.acw))
+                {
+                    onConsole?.Invoke(ai.im(389863632) + address + ai.im(389863602));
+                    onInvalidIP?.Invoke();
+                }
+
+                lock (sync)
+                {
+                    fixedAddresses = diagnosticAddresses.Where(isAddress).ToList();
+                }
+
+                loadState(saved);
+
+                if (login == string.Empty)
+                {
+                    onInvalidLogin?.Invoke();
+                }
+                else
+                {
+                    refreshCloud();
+                }
+
+                foreach (IntelliFireFireplace fireplace in Fireplaces)
+                {
+                    dxz(fireplace);
+                }
+
+                search();
+
+                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(bb.acj.acv))
+                {
+                    dxz(fireplace);
+                }
+
+                lock (sync)
+                {
+                    ready = true;
+                }
+
+                foreach (IntelliFireFireplace fireplace in Fireplaces)
+                {
+                    announce(fireplace);
+                }
+
+                if (Fireplaces.Count == 0 && Cloud.isSignedIn)
+                {
+                    onError?.Invoke(ai.im(389863598));
+                }
+
+                isLinked = true;
+                isOnline = Fireplaces.Any(bb.acj.acw);
+                polling.Start(Math.Max(30, pollingSeconds));
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389863545), ex);
+            }
+            finally
+            {
+                onEnd?.Invoke();
+            }
+        }
+
+        private static bool isAddress(string b)
+        {
+            string[] parts = (b ?? string.Empty).Split(new[] { ':' });
+            int port;
+            if (parts.Length > 2 || !IPAddress.TryParse(parts[0], out _))
+            {
+                return false;
+            }
+
+            return parts.Length == 1 || (int.TryParse(parts[1], out port) && port > 0 && port < 65536);
+        }
+
+        private bool refreshCloud()
+        {
+            onConsole?.Invoke(ai.im(389863509));
+
+            try
+            {
+                if (!Cloud.isSignedIn && !Cloud.signIn())
+                {
+                    int status = Cloud.lastStatus;
+
+                    if (!loginReported)
+                    {
+                        loginReported = true;
+
+                        if (status == 401 || status == 403 || status == 422)
+                        {
+                            onInvalidLogin?.Invoke();
+                            onError?.Invoke(string.Format(ai.im(389863476), status));
+                        }
+                        else
+                        {
+                            onError?.Invoke(string.Format(ai.im(389863875), status));
+                        }
+                    }
+
+                    return false;
+                }
+
+                loginReported = false;
+                setUserId(Cloud.userId);
+                List<IntelliFireEntry> remote = Cloud.fireplaces();
+
+                if (remote == null)
+                {
+                    return false;
+                }
+
+                foreach (IntelliFireEntry entry in remote)
+                {
+                    IntelliFireFireplace fireplace;
+
+                    lock (sync)
+                    {
+                        fireplace = fireplaceList.FirstOrDefault(item => item.ID == entry.serial);
+                    }
+
+                    if (fireplace == null)
+                    {
+                        fireplace = createFireplace(entry.serial, entry.name, entry.brand, entry.apiKey);
+                        lock (sync)
+                        {
+                            fireplaceList.Add(fireplace);
+                        }
+                    }
+                    else
+                    {
+                        fireplace.aeh(entry.apiKey);
+                        if (entry.brand != string.Empty)
+                        {
+                            fireplace.aei(entry.brand);
+                        }
+                    }
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389863509), ex);
+            }
+
+            return false;
+        }
+
+        private IntelliFireFireplace createFireplace(string b, string d, string e, string g)
+        {
+            onConsole?.Invoke(ai.im(389863836) + b + ai.im(389863807) + d + ai.im(389863656));
+            IntelliFireFireplace item = new IntelliFireFireplace(this, b, d, e, g) { onException = onException };
+            item.aeh(onConsole);
+
+            return item;
+        }
+
+        private void announce(IntelliFireFireplace b)
+        {
+            onConsole?.Invoke(string.Format(ai.im(389863780), b.Name, b.isEstablished));
+
+            if (!b.isEstablished)
+            {
+                return;
+            }
+
+            bool addFireplace;
+            bool addLight;
+
+            lock (sync)
+            {
+                if (!ready)
+                {
+                    return;
+                }
+
+                addFireplace = announced.Add(b.ID);
+
+                if (b.State.featureLight && b.Light == null)
+                {
+                    b.aeh(new IntelliFireLight(b) { onConsole = onConsole, onException = onException });
+                    b.Light.aeq(b.State.light);
+                }
+
+                addLight = b.Light != null && announced.Add(b.Light.ID);
+            }
+
+            if (addFireplace)
+            {
+                onAdd?.Invoke(b);
+            }
+
+            if (addLight)
+            {
+                onAdd?.Invoke(b.Light);
+            }
+
+            if (addFireplace || addLight)
+            {
+                saveState();
+            }
+
+            startPush(b);
+        }
+
+        internal void abq(SOLNOTECBaseDevice b)
+        {
+            onConsole?.Invoke(string.Format(ai.im(389863758), b));
+            onUpdate?.Invoke(b);
+        }
+
+        internal bool abq(IntelliFireFireplace b, string d, long e)
+        {
+            onConsole?.Invoke(string.Format(ai.im(389863725), b.Name, d, e));
+
+            return Cloud.isSignedIn && Cloud.post(b.ID, d, e);
+        }
+
+        private void saveState()
+        {
+            onConsole?.Invoke(ai.im(389863166));
+
+            try
+            {
+                JArray fireplaces = new JArray();
+
+                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(bb.acj.acx))
+                {
+                    fireplaces.Add(new JObject {
+                        { ai.im(389863130), fireplace.ID },
+                        { ai.im(389863111), fireplace.Name },
+                        { ai.im(389863090), fireplace.Brand },
+                        { ai.im(389863102), fireplace.ApiKey },
+                        { ai.im(389863083), fireplace.Address },
+                        { ai.im(389863061), fireplace.State.featureFan ? 1 : 0 },
+                        { ai.im(389863043), fireplace.State.featureLight ? 1 : 0 },
+                        { ai.im(389863055), fireplace.State.featureThermostat ? 1 : 0 }
+                    });
+                }
+
+                string state = new JObject {
+                    { ai.im(389863036), userId },
+                    { ai.im(389863019), fireplaces }
+                }.ToString(Newtonsoft.Json.Formatting.None);
+
+                if (state == saved)
+                {
+                    return;
+                }
+
+                setSaved(state);
+                onSaved?.Invoke(state);
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389863166), ex);
+            }
+        }
+
+        private void loadState(string b)
+        {
+            onConsole?.Invoke(ai.im(389863000) + b + ai.im(389863656));
+
+            if (string.IsNullOrEmpty(b))
+            {
+                return;
+            }
+
+            try
+            {
+                JObject state = JObject.Parse(b);
+                setSaved(b);
+                setUserId((string)state[ai.im(389863036)] ?? string.Empty);
+
+                if (!(state[ai.im(389863019)] is JArray fireplaces))
+                {
+                    return;
+                }
+
+                foreach (JToken entry in fireplaces)
+                {
+                    string id = (string)entry[ai.im(389863130)] ?? string.Empty;
+
+                    if (id == string.Empty)
+                    {
+                        continue;
+                    }
+
+                    lock (sync)
+                    {
+                        if (fireplaceList.Any(item => item.ID == id))
+                        {
+                            continue;
+                        }
+                    }
+
+                    IntelliFireFireplace fireplace = createFireplace(id,
+                        (string)entry[ai.im(389863111)] ?? string.Empty,
+                        (string)entry[ai.im(389863090)] ?? string.Empty,
+                        (string)entry[ai.im(389863102)] ?? string.Empty);
+                    string address = (string)entry[ai.im(389863083)] ?? string.Empty;
+
+                    if (isAddress(address))
+                    {
+                        fireplace.aej(address);
+                    }
+
+                    fireplace.aeh(IntelliFireFireplace.aeh((JObject)entry, ai.im(389863061), 0L) != 0,
+                        IntelliFireFireplace.aeh((JObject)entry, ai.im(389863043), 0L) != 0,
+                        IntelliFireFireplace.aeh((JObject)entry, ai.im(389863055), 0L) != 0);
+
+                    lock (sync)
+                    {
+                        fireplaceList.Add(fireplace);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389862969), ex);
+            }
+        }
+
+        private void search()
+        {
+            onConsole?.Invoke(ai.im(389862936));
+
+            lock (searchSync)
+            {
+                try
+                {
+                    List<string> addresses = new List<string>();
+                    using (SOLNOTECBroadcastListener listener = new SOLNOTECBroadcastListener(cReplyPort) { onConsole = onConsole, onException = onException })
+                    using (SOLNOTECBroadcast broadcast = new SOLNOTECBroadcast(cSearchPort) { onConsole = onConsole, onException = onException })
+                    {
+                        listener.onMessageReceivedFrom = (address, text) => {
+                            lock (addresses)
+                            {
+                                addresses.Add(address.Address.ToString());
+                            }
+                        };
+
+                        listener.Start();
+
+                        foreach (IPEndPoint target in SOLNOTECUdp.broadcastTargets(cSearchPort, onConsole, onException))
+                        {
+                            broadcast.Send(ai.im(389863418), target.Address);
+                        }
+
+                        stopping.WaitOne(Math.Max(1, discoverySeconds) * 1000);
+
+                        listener.Stop();
+                    }
+
+                    List<string> all;
+
+                    lock (addresses)
+                    {
+                        all = addresses.ToList();
+                    }
+
+                    lock (sync)
+                    {
+                        all.AddRange(fixedAddresses);
+                    }
+
+                    all.AddRange(Fireplaces.Select(bb.acj.dyb).Where(bb.acj.acx));
+
+                    List<string> searchable = Fireplaces
+                        .Where(bb.acj.acy)
+                        .Select(bb.acj.dyc)
+                        .ToList();
+
+                    foreach (string address in all.Distinct().Where(item => isAddress(item) && !searchable.Contains(item)))
+                    {
+                        identify(address);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    onException?.Invoke(ai.im(389862936), ex);
+                }
+            }
+        }
+
+        private string replyAddress(string b)
+        {
+            try
+            {
+                string text = ((string)JObject.Parse(b)[ai.im(389863403)] ?? string.Empty).Trim();
+
+                return isAddress(text) ? text : string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
+        private void identify(string b)
+        {
+            onConsole?.Invoke(ai.im(389863376) + b);
+
+            try
+            {
+                JObject result = null;
+
+                using (SOLNOTECHttp request = new SOLNOTECHttp(false, true) { onConsole = onConsole })
+                {
+                    request.Link(ai.im(389863346) + b + ai.im(389863356), 4, ai.im(389863332));
+                    string text = request.getString(ai.im(389863327), 1);
+
+                    if (request.Response != null && request.Response.StatusCode == HttpStatusCode.OK && !string.IsNullOrEmpty(text))
+                    {
+                        result = JObject.Parse(text);
+                    }
+                }
+
+                string iotDevId = IntelliFireFireplace.aeh(result);
+
+                if (iotDevId == string.Empty)
+                {
+                    onConsole?.Invoke(ai.im(389863306) + b + ai.im(389863248));
+                    return;
+                }
+
+                IntelliFireFireplace fireplace;
+
+                lock (sync)
+                {
+                    fireplace = fireplaceList.FirstOrDefault(item => item.ID == iotDevId);
+                }
+
+                if (fireplace == null)
+                {
+                    onConsole?.Invoke(ai.im(389863224) + b + ai.im(389863173) + iotDevId + ai.im(389862642));
+                    return;
+                }
+
+                if (fireplace.Address != b)
+                {
+                    fireplace.aej(b);
+                    saveState();
+                }
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389862637), ex);
+            }
+        }
+
+        public void Refresh()
+        {
+            onConsole?.Invoke(ai.im(389862606));
+            polling.PollNow();
+        }
+
+        internal void abr(IntelliFireFireplace b)
+        {
+            onConsole?.Invoke(ai.im(389862569) + b.ID);
+
+            ThreadPool.QueueUserWorkItem(delegate {
+                Thread.Sleep(1000);
+                dxz(b);
+            });
+        }
+
+        private void poll()
+        {
+            onConsole?.Invoke(ai.im(389862542));
+
+            try
+            {
+                pollCount += 1;
+
+                if (login != string.Empty && (!Cloud.isSignedIn || pollCount % cSearchEvery == 0))
+                {
+                    refreshCloud();
+                }
+
+                List<IntelliFireFireplace> fireplaces = Fireplaces;
+
+                if (pollCount % cSearchEvery == 0 || (pollCount % cSearchSoon == 0 && fireplaces.Any(bb.acj.acz)))
+                {
+                    search();
+                    fireplaces = Fireplaces;
+                }
+
+                int updated = 0;
+
+                foreach (IntelliFireFireplace fireplace in fireplaces)
+                {
+                    if (dxz(fireplace))
+                    {
+                        updated += 1;
+                    }
+                }
+
+                isOnline = updated > 0;
+
+                if (updated > 0)
+                {
+                    polling.Succeeded();
+                }
+                else
+                {
+                    polling.Failed();
+                }
+            }
+            catch (Exception ex)
+            {
+                onException?.Invoke(ai.im(389862542), ex);
+            }
+        }
+
+        internal bool dxz(IntelliFireFireplace b)
+        {
+            onConsole?.Invoke(ai.im(389862506) + b.ID);
+            string before = b.ToString();
+            string beforeLight = b.Light?.ToString();
+            JObject state = b.dyi();
+            bool local = state != null;
+
+            if (local && !string.Equals(IntelliFireFireplace.aeh(state), b.ID, StringComparison.OrdinalIgnoreCase))
+            {
+                onConsole?.Invoke(ai.im(389862474) + b.Address + ai.im(389862443));
+                b.aej(string.Empty);
+                state = null;
+                local = false;
+            }
+
+            if (state == null && Cloud.isSignedIn)
+            {
+                state = Cloud.poll(b.ID);
+            }
+
+            bool success = state != null;
+
+            if (state != null)
+            {
+                b.aeh(0);
+                b.aei(true);
+                b.aeh(state, local);
+            }
+            else
+            {
+                b.aeh(b.aeh() + 1);
+
+                if (b.aeh() >= missedPolls)
+                {
+                    b.aei(false);
+                }
+
+                b.aei();
+            }
+
+            announce(b);
+
+            if (b.ToString() != before)
+            {
+                abq(b);
+            }
+
+            if (b.Light != null && beforeLight != null && b.Light.ToString() != beforeLight)
+            {
+                abq(b.Light);
+            }
+
+            return success;
+        }
+
+        private void startPush(IntelliFireFireplace b)
+        {
+            onConsole?.Invoke(ai.im(389862908) + b.Name);
+
+            if (!usePush)
+            {
+                return;
+            }
+
+            lock (sync)
+            {
+                if (!pushing.Add(b.ID))
+                {
+                    return;
+                }
+            }
+
+            new Thread(() => {
+                try
+                {
+                    pushLoop(b);
+                }
+                finally
+                {
+                    lock (sync)
+                    {
+                        pushing.Remove(b.ID);
+                        announced.Remove(b.ID);
+                    }
+                }
+            }) { IsBackground = true, Name = ai.im(389862878) + b.ID }.Start();
+        }
+
+        private void pushLoop(IntelliFireFireplace b)
+        {
+            onConsole?.Invoke(ai.im(389862861) + b.Name);
+
+            SOLNOTECHttp request = null;
+            int failures = 0;
+
+            while (!stopping.WaitOne(0))
+            {
+                try
+                {
+                    if (!Cloud.isSignedIn)
+                    {
+                        if (stopping.WaitOne(30000))
+                        {
+                            break;
+                        }
+
+                        continue;
+                    }
+
+                    if (request == null)
+                    {
+                        request = Cloud.dye(61);
+
+                        lock (requests)
+                        {
+                            requests.Add(request);
+                        }
+                    }
+
+                    DateTime started = DateTime.UtcNow;
+                    JObject state;
+                    int status = Cloud.longPoll(request, b.ID, out state);
+                    int elapsed = (int)(DateTime.UtcNow - started).TotalSeconds;
+                    int waitSeconds = Math.Max(0, cPushGap - elapsed);
+
+                    if (status == 200 && state != null)
+                    {
+                        failures = 0;
+                        string before = b.ToString();
+                        string beforeLight = b.Light?.ToString();
+                        b.aeh(0);
+                        b.aei(true);
+                        b.aeh(state, false);
+                        announce(b);
+
+                        if (b.ToString() != before)
+                        {
+                            abq(b);
+                        }
+
+                        if (b.Light != null && beforeLight != null && b.Light.ToString() != beforeLight)
+                        {
+                            abq(b.Light);
+                        }
+                    }
+                    else if (status == (int)HttpStatusCode.RequestTimeout && elapsed >= cPushGap)
+                    {
+                        failures = 0;
+                    }
+                    else
+                    {
+                        failures += 1;
+                        waitSeconds = Math.Min(300, 30 * failures);
+
+                        lock (requests)
+                        {
+                            requests.Remove(request);
+                        }
+
+                        request.Dispose();
+                        request = null;
+                    }
+
+                    if (stopping.WaitOne(waitSeconds * 1000))
+                    {
+                        break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    onException?.Invoke(ai.im(389862830), ex);
+
+                    if (stopping.WaitOne(30000))
+                    {
+                        break;
+                    }
+                }
+            }
+
+            onConsole?.Invoke(ai.im(389862861) + b.Name + ai.im(389862794));
+        }
+    }
+}
