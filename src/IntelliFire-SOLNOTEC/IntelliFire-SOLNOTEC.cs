@@ -286,7 +286,7 @@ namespace SOLNOTEC.Devices
             if (client is null)
               return false;
 
-            client.postString("/api/device/" + serial + "/apply_command", string.Format("{{\"command\":{0},\"value\":{1}}}", command, value), null, cForm);
+            client.postString("/api/device/" + serial + "/apply_command", string.Format("{{\"command\":\"{0}\",\"value\":{1}}}", command, value), null, cForm);
             lastStatus = status(client);
 
             if (lastStatus == 204 || lastStatus == 200)

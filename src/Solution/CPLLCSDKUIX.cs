@@ -11,7 +11,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiRemoveSpaces(string input)
         {
-            return input.Replace("", string.Empty);
+            return input.Replace(" ", string.Empty);
         }
 
         public static string uiSingular(string input)
@@ -21,32 +21,32 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string bind(string property)
         {
-            return "" + property + "";
+            return "{Binding " + property + "}";
         }
 
         public static string translate(string key)
         {
-            return "" + key;
+            return "@" + key;
         }
 
         public static string fixedName(string name)
         {
-            return "" + name;
+            return "=" + name;
         }
 
         public static string fixedBool(bool value)
         {
-            return value ? "" : "";
+            return value ? "true" : "false";
         }
 
         public static string variable(string name)
         {
-            return "" + name;
+            return "$" + name;
         }
 
         public static string command(string name)
         {
-            return "" + name;
+            return "Command:" + name;
         }
 
         public static string navigate(string target)
@@ -56,12 +56,12 @@ namespace SOLNOTEC.SDK.Extension
                 return target;
             }
 
-            if (target == "" || target.StartsWith("") || target.StartsWith(""))
+            if (target == "Back" || target.StartsWith("#") || target.StartsWith("{"))
             {
                 return target;
             }
 
-            return "" + target;
+            return "#" + target;
         }
 
         public static string uiHeader(bool home = false, bool room = true)
@@ -69,12 +69,12 @@ namespace SOLNOTEC.SDK.Extension
             string homeText = fixedBool(home);
             string roomText = fixedBool(room);
 
-            return ""
-                + string.Format("", "", "")
-                + string.Format("", "", "")
-                + string.Format("", "", "")
-                + string.Format("", "", homeText, roomText, "")
-                + string.Format("", "", "");
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n"
+                + string.Format("<{0}>{1}", "UiDefinition", "\r\n")
+                + string.Format("{0}<{1}>\r\n", "   ", "Settings")
+                + string.Format("{0}<{1}/>\r\n", "      ", "TileOptions")
+                + string.Format("{0}<Visibility ShowInHome=\"{1}\" ShowInRoom=\"{2}\"{3}", "      ", homeText, roomText, "/>\r\n")
+                + string.Format("{0}</Settings>\r\n{0}<{1}>\r\n", "   ", "Pages");
         }
 
         public static string uiHeader(bool home = false, bool room = true, bool click = false, bool tile = false, bool pin = false)
@@ -92,34 +92,34 @@ namespace SOLNOTEC.SDK.Extension
 
             string homeText = fixedBool(home);
             string roomText = fixedBool(room);
-            string tileText = !tile ? "" : string.Empty;
+            string tileText = !tile ? " TileNavigation=\"false\"" : string.Empty;
 
             if (!tile && !click)
             {
-                tileText = "";
+                tileText = " TileNavigation=\"false\" Clickable=\"false\"";
             }
 
-            string clickText = !click ? string.Empty : "";
+            string clickText = !click ? string.Empty : " Clickable=\"true\"";
 
-            return ""
-                + string.Format("", "", "")
-                + string.Format("", "", "")
-                + string.Format("", "", tileText, clickText, "")
-                + string.Format("", "", homeText, roomText, "")
-                + string.Format("", "", "");
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n"
+                + string.Format("<{0}>{1}", "UiDefinition", "\r\n")
+                + string.Format("{0}<{1}>\r\n", "   ", "Settings")
+                + string.Format("{0}<TileOptions{1}{2}{3}", "      ", tileText, clickText, "/>\r\n")
+                + string.Format("{0}<Visibility ShowInHome=\"{1}\" ShowInRoom=\"{2}\"{3}", "      ", homeText, roomText, "/>\r\n")
+                + string.Format("{0}</Settings>\r\n{0}<{1}>\r\n", "   ", "Pages");
         }
 
         public static string uiTile(bool home, bool room, string icon, string status = null, string action = null, string navigation = null, string secondaryIcon = null, string altIconText = null, int indent = 3)
         {
-            return uiBeginOfLine("", indent)
-                + uiAttribute("", icon)
-                + uiAttribute("", altIconText)
-                + uiAttribute("", status)
-                + uiAttribute("", string.IsNullOrEmpty(action) ? null : command(action))
-                + uiAttribute("", navigate(navigation))
-                + uiAttribute("", secondaryIcon)
-                + uiAttribute("", fixedBool(home))
-                + uiAttribute("", fixedBool(room))
+            return uiBeginOfLine("Tile", indent)
+                + uiAttribute(" Icon", icon)
+                + uiAttribute(" AltIconText", altIconText)
+                + uiAttribute(" Status", status)
+                + uiAttribute(" Action", string.IsNullOrEmpty(action) ? null : command(action))
+                + uiAttribute(" Navigation", navigate(navigation))
+                + uiAttribute(" SecondaryIcon", secondaryIcon)
+                + uiAttribute(" ShowInHome", fixedBool(home))
+                + uiAttribute(" ShowInRoom", fixedBool(room))
                 + uiEndofLine(true);
         }
 
@@ -127,82 +127,82 @@ namespace SOLNOTEC.SDK.Extension
         {
             string defaultText = fixedBool(isDefault);
 
-            return string.Format("", "", page, defaultText, "")
-                + string.Format("", "", "");
+            return string.Format("{0}<Page Id=\"{1}\" IsDefault=\"{2}\"{3}", "      ", page, defaultText, ">\r\n")
+                + string.Format("{0}<{1}>\r\n", "         ", "Controls");
         }
 
         public static string uiPageSubTitle(string page)
         {
-            return page + "";
+            return page + "SubTitle";
         }
 
         public static string uiPageBegin(string page, string title, string inputParameters = null)
         {
-            return string.Format("", "", page)
-                + "" + title
-                + "" + uiPageSubTitle(page)
-                + ""
-                + (string.IsNullOrEmpty(inputParameters) ? string.Empty : "" + inputParameters + "")
-                + ""
-                + string.Format("", "", "");
+            return string.Format("{0}<Page Id=\"{1}\"", "      ", page)
+                + " Title=\"" + title
+                + "\" SubTitle=\"" + uiPageSubTitle(page)
+                + "\""
+                + (string.IsNullOrEmpty(inputParameters) ? string.Empty : " InputParameters=\"" + inputParameters + "\"")
+                + ">\r\n"
+                + string.Format("{0}<{1}>\r\n", "         ", "Controls");
         }
 
         public static string uiPageEnd()
         {
-            return string.Format("", "", "")
-                + string.Format("", "", "");
+            return string.Format("{0}</{1}>\r\n", "         ", "Controls")
+                + string.Format("{0}</{1}>\r\n", "      ", "Page");
         }
 
         public static string uiAlertsBegin(int indent = 3)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "<Alerts>\r\n";
         }
 
         public static string uiAlertsEnd(int indent = 3)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "</Alerts>\r\n";
         }
 
         public static string uiFooter(string alerts = "")
         {
-            return string.Format("", "", "")
-                + (string.IsNullOrEmpty(alerts) ? string.Format("", "", "") : uiAlertsBegin(3) + alerts + uiAlertsEnd(3))
-                + "";
+            return string.Format("{0}</{1}>\r\n", "   ", "Pages")
+                + (string.IsNullOrEmpty(alerts) ? string.Format("{0}<{1}/>\r\n", "   ", "Alerts") : uiAlertsBegin(3) + alerts + uiAlertsEnd(3))
+                + "</UiDefinition>\r\n";
         }
 
         public static string uiControlGroupBegin(int indent = 12)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "<ControlGroup>\r\n";
         }
 
         public static string uiControlGroupBegin(string visible, int indent = 12)
         {
-            return new string(' ', indent) + "" + uiVisible(visible) + "";
+            return new string(' ', indent) + "<ControlGroup" + uiVisible(visible) + ">\r\n";
         }
 
         public static string uiButtonGroupBegin(int indent = 15)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "<ButtonGroup>\r\n";
         }
 
         public static string uiButtonGroupBegin(string visible, int indent = 15)
         {
-            return new string(' ', indent) + "" + uiVisible(visible) + "";
+            return new string(' ', indent) + "<ButtonGroup" + uiVisible(visible) + ">\r\n";
         }
 
         public static string uiButtonGroupEnd(int indent = 15)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "</ButtonGroup>\r\n";
         }
 
         public static string uiControlGroupEnd(int indent = 12)
         {
-            return new string(' ', indent) + "";
+            return new string(' ', indent) + "</ControlGroup>\r\n";
         }
 
         public static string uiBeginOfLine(string element, int indent)
         {
-            return string.Format("", new string(' ', indent), element);
+            return string.Format("{0}<{1}", new string(' ', indent), element);
         }
 
         public static string uiBeginOfLine(int indent)
@@ -212,17 +212,17 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiNewLine(int indent)
         {
-            return "" + new string(' ', indent);
+            return "\r\n" + new string(' ', indent);
         }
 
         public static string uiEndofLine(bool close = true)
         {
-            return (close ? "" : string.Empty) + "";
+            return (close ? "/" : string.Empty) + ">\r\n";
         }
 
         public static string uiEndElement(string element, int indent)
         {
-            return new string(' ', indent) + "" + element + "";
+            return new string(' ', indent) + "</" + element + ">\r\n";
         }
 
         public static string uiAttribute(string name, string value)
@@ -232,7 +232,7 @@ namespace SOLNOTEC.SDK.Extension
                 return string.Empty;
             }
 
-            return name + "" + value + "";
+            return name + "=\"" + value + "\"";
         }
 
         public static string uiBound(string name, string property)
@@ -252,42 +252,42 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiId(string id)
         {
-            return "" + id + "";
+            return " Id=\"" + id + "\"";
         }
 
-        public static string uiIcon(string property) { return uiBound("", property); }
-        public static string uiStatus(string property) { return uiBound("", property); }
-        public static string uiStatusIcon(string property) { return uiBound("", property); }
-        public static string uiLabel(string property) { return uiBound("", property); }
-        public static string uiSecondaryLabel(string property) { return uiBound("", property); }
-        public static string uiValue(string property) { return uiBound("", property); }
-        public static string uiToggleValue(string property) { return uiBound("", property); }
-        public static string uiSliderValue(string property) { return uiBound("", property); }
-        public static string uiTitle(string property) { return uiBound("", property); }
-        public static string uiLine1Label(string property) { return uiBound("", property); }
-        public static string uiLine2Label(string property) { return uiBound("", property); }
-        public static string uiLine3Label(string property) { return uiBound("", property); }
-        public static string uiButtonLabel(string property) { return uiBound("", property); }
-        public static string uiVisible(string property) { return uiBound("", property); }
-        public static string uiEnabled(string property) { return uiBound("", property); }
-        public static string uiFormat(string property) { return uiBound("", property); }
-        public static string uiRadialValue(string property) { return uiBound("", property); }
-        public static string uiGaugeFillColor(string property) { return uiBound("", property); }
-        public static string uiErrorText(string property) { return uiBound("", property); }
-        public static string uiSource(string property) { return uiBound("", property); }
-        public static string uiMessageLabel(string property) { return uiBound("", property); }
-        public static string uiProceedButtonLabel(string property) { return uiBound("", property); }
-        public static string uiCancelButtonLabel(string property) { return uiBound("", property); }
+        public static string uiIcon(string property) { return uiBound(" Icon", property); }
+        public static string uiStatus(string property) { return uiBound(" Status", property); }
+        public static string uiStatusIcon(string property) { return uiBound(" StatusIcon", property); }
+        public static string uiLabel(string property) { return uiBound(" Label", property); }
+        public static string uiSecondaryLabel(string property) { return uiBound(" SecondaryLabel", property); }
+        public static string uiValue(string property) { return uiBound(" Value", property); }
+        public static string uiToggleValue(string property) { return uiBound(" ToggleValue", property); }
+        public static string uiSliderValue(string property) { return uiBound(" SliderValue", property); }
+        public static string uiTitle(string property) { return uiBound(" Title", property); }
+        public static string uiLine1Label(string property) { return uiBound(" Line1Label", property); }
+        public static string uiLine2Label(string property) { return uiBound(" Line2Label", property); }
+        public static string uiLine3Label(string property) { return uiBound(" Line3Label", property); }
+        public static string uiButtonLabel(string property) { return uiBound(" ButtonLabel", property); }
+        public static string uiVisible(string property) { return uiBound(" Visible", property); }
+        public static string uiEnabled(string property) { return uiBound(" Enabled", property); }
+        public static string uiFormat(string property) { return uiBound(" Format", property); }
+        public static string uiRadialValue(string property) { return uiBound(" RadialValue", property); }
+        public static string uiGaugeFillColor(string property) { return uiBound(" GaugeFillColor", property); }
+        public static string uiErrorText(string property) { return uiBound(" ErrorText", property); }
+        public static string uiSource(string property) { return uiBound(" Source", property); }
+        public static string uiMessageLabel(string property) { return uiBound(" MessageLabel", property); }
+        public static string uiProceedButtonLabel(string property) { return uiBound(" ProceedButtonLabel", property); }
+        public static string uiCancelButtonLabel(string property) { return uiBound(" CancelButtonLabel", property); }
 
         public static string uiItemLabel(string subProperty)
         {
-            return uiAttribute("", "" + subProperty + "");
+            return uiAttribute(" ItemLabel", "{Binding Item." + subProperty + "}");
         }
 
-        public static string uiAction(string command) { return uiCommand("", command); }
-        public static string uiButtonAction(string command) { return uiCommand("", command); }
-        public static string uiProceedAction(string command) { return uiCommand("", command); }
-        public static string uiButtonPressAction(string command) { return uiCommand("", command); }
+        public static string uiAction(string command) { return uiCommand(" Action", command); }
+        public static string uiButtonAction(string command) { return uiCommand(" ButtonAction", command); }
+        public static string uiProceedAction(string command) { return uiCommand(" ProceedAction", command); }
+        public static string uiButtonPressAction(string command) { return uiCommand(" ButtonPressAction", command); }
 
         public static string uiDNAVAction(string name, string command)
         {
@@ -296,16 +296,16 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiNavigation(string target)
         {
-            return uiAttribute("", navigate(target));
+            return uiAttribute(" Navigation", navigate(target));
         }
 
-        public static string uiActionParameters(string parameters) { return uiAttribute("", parameters); }
-        public static string uiNavigationParameters(string parameters) { return uiAttribute("", parameters); }
-        public static string uiInputParameters(string parameters) { return uiAttribute("", parameters); }
+        public static string uiActionParameters(string parameters) { return uiAttribute(" ActionParameters", parameters); }
+        public static string uiNavigationParameters(string parameters) { return uiAttribute(" NavigationParameters", parameters); }
+        public static string uiInputParameters(string parameters) { return uiAttribute(" InputParameters", parameters); }
 
         public static string cleanIt(string input)
         {
-            return input.Replace("", string.Empty);
+            return input.Replace("\r\n", string.Empty);
         }
 
         public static CPLLCSDKUIXButton openButton(CPLLCSDKDeviceSettings settings)

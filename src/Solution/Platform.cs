@@ -76,12 +76,12 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
             ioKeys.addStep("Connect To Fireplace");
             ioKeys.addLM(deviceSettings.URL);
 
-            ioKeys.addString("IPAddressKey", "IP Address", string.Empty, string.Empty, false, false);
-            ioKeys.addString("LocalAPIKeyKey", "Local API Key", string.Empty, string.Empty, false, false);
-            ioKeys.errorsOn("INVALID_IP_ADDRESS", new string[] { "IPAddressKey", "LocalAPIKeyKey" });
+            ioKeys.addString("IPAddressKey", "Username", string.Empty, string.Empty, false, false);
+            ioKeys.addString("LocalAPIKeyKey", "Password", string.Empty, string.Empty, false, false);
+            ioKeys.errorsOn("INVALID_AUTH", new string[] { "IPAddressKey", "LocalAPIKeyKey" });
 
-            ioKeys.addString("AdvancedSetupKey", "Advanced Setup", string.Empty, string.Empty, false, false);
-            ioKeys.errorsOn("INVALID_AUTH", new string[] { "AdvancedSetupKey" });
+            ioKeys.addString("AdvancedSetupKey", "Advanced Setup (module IP addresses, optional)", string.Empty, string.Empty, false, false);
+            ioKeys.errorsOn("INVALID_IP_ADDRESS", new string[] { "AdvancedSetupKey" });
 
             ioKeys.addTempScale(true);
 

@@ -153,7 +153,7 @@ namespace SOLNOTEC.Devices
 
                 foreach (IntelliFireFireplace fireplace in Fireplaces)
                 {
-                    fireplace.dyh();
+                    fireplace.disconnect();
                 }
 
                 isLinked = false;
@@ -173,7 +173,7 @@ namespace SOLNOTEC.Devices
 
             foreach (IntelliFireFireplace fireplace in Fireplaces)
             {
-                fireplace.aeh(console);
+                fireplace.setConsole(console);
             }
         }
 
@@ -326,10 +326,10 @@ namespace SOLNOTEC.Devices
                     }
                     else
                     {
-                        fireplace.aeh(entry.apiKey);
+                        fireplace.setApiKey(entry.apiKey);
                         if (entry.brand != string.Empty)
                         {
-                            fireplace.aei(entry.brand);
+                            fireplace.setBrand(entry.brand);
                         }
                     }
                 }
@@ -348,7 +348,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ai.im(389863836) + b + ai.im(389863807) + d + ai.im(389863656));
             IntelliFireFireplace item = new IntelliFireFireplace(this, b, d, e, g) { onException = onException };
-            item.aeh(onConsole);
+            item.setConsole(onConsole);
 
             return item;
         }
@@ -376,8 +376,8 @@ namespace SOLNOTEC.Devices
 
                 if (b.State.featureLight && b.Light == null)
                 {
-                    b.aeh(new IntelliFireLight(b) { onConsole = onConsole, onException = onException });
-                    b.Light.aeq(b.State.light);
+                    b.setLight(new IntelliFireLight(b) { onConsole = onConsole, onException = onException });
+                    b.Light.setLevel(b.State.light);
                 }
 
                 addLight = b.Light != null && announced.Add(b.Light.ID);
@@ -500,12 +500,12 @@ namespace SOLNOTEC.Devices
 
                     if (isAddress(address))
                     {
-                        fireplace.aej(address);
+                        fireplace.setAddress(address);
                     }
 
-                    fireplace.aeh(IntelliFireFireplace.aeh((JObject)entry, ai.im(389863061), 0L) != 0,
-                        IntelliFireFireplace.aeh((JObject)entry, ai.im(389863043), 0L) != 0,
-                        IntelliFireFireplace.aeh((JObject)entry, ai.im(389863055), 0L) != 0);
+                    fireplace.setFeatures(IntelliFireFireplace.readLong((JObject)entry, ai.im(389863061), 0L) != 0,
+                        IntelliFireFireplace.readLong((JObject)entry, ai.im(389863043), 0L) != 0,
+                        IntelliFireFireplace.readLong((JObject)entry, ai.im(389863055), 0L) != 0);
 
                     lock (sync)
                     {
@@ -534,7 +534,7 @@ namespace SOLNOTEC.Devices
                         listener.onMessageReceivedFrom = (address, text) => {
                             lock (addresses)
                             {
-                                addresses.Add(address.Address.ToString());
+                                addresses.Add(replyAddress(text) is var r && r != "" ? r : address.Address.ToString());
                             }
                         };
 
@@ -614,7 +614,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                string iotDevId = IntelliFireFireplace.aeh(result);
+                string iotDevId = IntelliFireFireplace.readIpAddress(result);
 
                 if (iotDevId == string.Empty)
                 {
@@ -637,7 +637,7 @@ namespace SOLNOTEC.Devices
 
                 if (fireplace.Address != b)
                 {
-                    fireplace.aej(b);
+                    fireplace.setAddress(b);
                     saveState();
                 }
             }
@@ -716,13 +716,13 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(ai.im(389862506) + b.ID);
             string before = b.ToString();
             string beforeLight = b.Light?.ToString();
-            JObject state = b.dyi();
+            JObject state = b.readLocal();
             bool local = state != null;
 
-            if (local && !string.Equals(IntelliFireFireplace.aeh(state), b.ID, StringComparison.OrdinalIgnoreCase))
+            if (local && !string.Equals(IntelliFireFireplace.readIpAddress(state), b.ID, StringComparison.OrdinalIgnoreCase))
             {
                 onConsole?.Invoke(ai.im(389862474) + b.Address + ai.im(389862443));
-                b.aej(string.Empty);
+                b.setAddress(string.Empty);
                 state = null;
                 local = false;
             }
@@ -736,20 +736,20 @@ namespace SOLNOTEC.Devices
 
             if (state != null)
             {
-                b.aeh(0);
-                b.aei(true);
-                b.aeh(state, local);
+                b.setFailCount(0);
+                b.setReachable(true);
+                b.applyPayload(state, local);
             }
             else
             {
-                b.aeh(b.aeh() + 1);
+                b.setFailCount(b.getFailCount() + 1);
 
-                if (b.aeh() >= missedPolls)
+                if (b.getFailCount() >= missedPolls)
                 {
-                    b.aei(false);
+                    b.setReachable(false);
                 }
 
-                b.aei();
+                b.updateAvailability();
             }
 
             announce(b);
@@ -823,7 +823,7 @@ namespace SOLNOTEC.Devices
 
                     if (request == null)
                     {
-                        request = Cloud.dye(61);
+                        request = Cloud.createClient(61);
 
                         lock (requests)
                         {
@@ -842,9 +842,9 @@ namespace SOLNOTEC.Devices
                         failures = 0;
                         string before = b.ToString();
                         string beforeLight = b.Light?.ToString();
-                        b.aeh(0);
-                        b.aei(true);
-                        b.aeh(state, false);
+                        b.setFailCount(0);
+                        b.setReachable(true);
+                        b.applyPayload(state, false);
                         announce(b);
 
                         if (b.ToString() != before)

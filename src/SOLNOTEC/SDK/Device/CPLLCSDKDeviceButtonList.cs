@@ -1,0 +1,32 @@
+using System;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Extension;
+
+namespace SOLNOTEC.SDK.Device
+{
+    // A list-buttons device with its UI list, built through newList
+    public class CPLLCSDKDeviceButtonList
+    {
+        public Action<string> onConsole;
+
+        protected readonly ICPLLCOwner owner;
+        protected readonly SOLNOTECListButtonsDevice cpp;
+        protected readonly object objExtension;
+        protected readonly CPLLCSDKExtensionUIButtonList _list;
+
+        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
+        {
+            this.owner = owner;
+            cpp = device;
+            objExtension = this;
+            onConsole = owner?.isTesting ?? true ? device.onConsole : null;
+            _list = newList(item, number);
+        }
+
+        protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
+        {
+            onConsole?.Invoke($"{cpp.Name} CPLLCSDKDeviceButtonList newList {item} {number}");
+            return new CPLLCSDKExtensionUIButtonList(objExtension, cpp.coverType, 100, item, number);
+        }
+    }
+}
