@@ -130,7 +130,7 @@ namespace IntelliFire.Tests
         public void lightTurnsOnOffAndDims()
         {
             Assert.Null(apply());
-            light.I = 67;
+            light.I = 60;
             light.setI();
             Assert.Equal(2, module.get("light"));
 

@@ -63,7 +63,7 @@ namespace IntelliFire.Tests
             var button = doc.Descendants("Button").Single();
             Assert.Equal(("Command:Open", "Back"), ((string)button.Attribute("Action"), (string)button.Attribute("Navigation")));
             Assert.Equal("{Binding IsOn}", (string)button.Parent.Parent.Attribute("Visible"));
-            Assert.Equal("Main", (string)doc.Root.Element("Pages").Element("Page").Attribute("Id"));
+            Assert.Equal("Main", (string)doc.Element("UiDefinition").Element("Pages").Element("Page").Attribute("Id"));
         }
 
         [Fact] // uiHeader: home turns click and tile navigation off, tile navigation needs click
@@ -79,12 +79,12 @@ namespace IntelliFire.Tests
         [Fact] // open/close/stop buttons take their settings without line ends; stop's active follows the device
         public void Uix_ButtonsFromSettings()
         {
-            var s = new CPLLCSDKDeviceSettings { hasClose = false, iconOpen = "icOpen", textOpen = "Open", uiOpen = "<a/>\r\n<b/>\r\n", iconClose = "icClose", uiClose = "<c/>\r\n", iconStop = "icStop", uiStopFeedback = "<d/>\r\n" };
+            var s = new CPLLCSDKDeviceSettings { hasOpen = false, iconOpen = "icOpen", textOpen = "Open", uiOpen = "<a/>\r\n<b/>\r\n", iconClose = "icClose", uiClose = "<c/>\r\n", iconStop = "icStop", uiStopFeedback = "<d/>\r\n" };
             var open = CPLLCSDKUIX.openButton(s);
             var close = CPLLCSDKUIX.closeButton(s);
             var stop = CPLLCSDKUIX.stopButton(new SOLNOTECBaseDeviceOpenCloseStop { hasStop = true }, s);
-            Assert.Equal(("icOpen", "Open", "<a/><b/>", true), (open.icon, open.text, open.uiText, open.active));
-            Assert.Equal(("icClose", "<c/>", false), (close.icon, close.uiText, close.active));
+            Assert.Equal(("icOpen", "Open", "<a/><b/>", false), (open.icon, open.text, open.uiText, open.active));
+            Assert.Equal(("icClose", "<c/>", true), (close.icon, close.uiText, close.active));
             Assert.Equal(("icStop", "<d/>", true), (stop.icon, stop.uiFeedback, stop.active));
             Assert.Equal("ab", CPLLCSDKUIX.uiRemoveSpaces("a b"));
         }

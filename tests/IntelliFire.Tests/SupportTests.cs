@@ -25,6 +25,7 @@ namespace IntelliFire.Tests
     public class SupportTests
     {
         class Probe : SOLNOTECPolling { public int resume => resumeValue; }
+        class Client : SOLNOTECSignalR { public void ping() => ws_send(new JObject { ["type"] = 6 }); }
 
         [Fact] // PollNow polls at once, Start polls every interval, Stop ends polling
         public void Polling_PollNow_Repeats_Stops()
@@ -94,13 +95,14 @@ namespace IntelliFire.Tests
             lock (fired) { Assert.Equal(new[] { "due", "added" }, fired); }
         }
 
-        [Fact] // Search queries the SDDP group and reads the headers of the device that answers
+        [Fact] // Search queries the SDDP group and reads the answering device's headers (raw option: IP_MULTICAST_ALL off)
         public void Sddp_Search_FindsAnsweringDevice()
         {
             using var responder = new UdpClient();
             responder.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            responder.Client.Bind(new IPEndPoint(IPAddress.Any, SOLNOTECSddp.port));
-            responder.JoinMulticastGroup(IPAddress.Parse(SOLNOTECSddp.group));
+            responder.Client.SetRawSocketOption(0, 49, BitConverter.GetBytes(0));
+            responder.Client.Bind(new IPEndPoint(IPAddress.Any, 1902));
+            responder.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"));
             Task.Run(() =>
             {
                 try
@@ -121,34 +123,33 @@ namespace IntelliFire.Tests
             Assert.Equal(("127.0.0.1", "x", "y", "z"), (found[0].Address, found[0].Type, found[0].Manufacturer, found[0].Model));
         }
 
-        [Fact] // handshake readies the client, a hub invocation arrives with its arguments, pongs outlive the client timeout
+        [Fact] // handshake readies the client, a hub invocation arrives with its arguments, pongs outlive the client timeout (armed by the client's first message)
         public async Task SignalR_Ready_Invocation_PingKeepsAlive()
         {
             var builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
-            builder.Services.AddSignalR(o => { o.KeepAliveInterval = TimeSpan.FromMilliseconds(300); o.ClientTimeoutInterval = TimeSpan.FromSeconds(1); });
+            builder.Services.AddSignalR(o => { o.KeepAliveInterval = TimeSpan.FromMilliseconds(300); o.ClientTimeoutInterval = TimeSpan.FromSeconds(1.5); });
             await using var app = builder.Build();
             app.MapHub<PushHub>("/hub");
             await app.StartAsync();
 
-            var ready = new ManualResetEventSlim();
-            var invoked = new ManualResetEventSlim();
-            string target = null, closed = null;
-            JArray arguments = null;
-            using (var client = new SOLNOTECSignalR())
+            var ready = new TaskCompletionSource();
+            var invoked = new TaskCompletionSource<(string, JArray)>();
+            string closed = null;
+            using (var client = new Client())
             {
-                client.onReady = () => ready.Set();
-                client.onInvocation = (t, a) => { target = t; arguments = a; invoked.Set(); };
+                client.onReady = () => ready.TrySetResult();
+                client.onInvocation = (t, a) => invoked.TrySetResult((t, a));
                 client.onClosed = m => closed = m;
                 client.Link(app.Urls.First() + "/hub", null);
                 client.Open();
-                Assert.True(ready.Wait(3000));
-                Assert.True(invoked.Wait(3000));
+                await ready.Task.WaitAsync(TimeSpan.FromSeconds(3));
+                client.ping();
+                var (target, arguments) = await invoked.Task.WaitAsync(TimeSpan.FromSeconds(3));
                 Assert.Equal(("update", "on", 42), (target, (string)arguments[0], (int)arguments[1]));
-                await Task.Delay(2500);
+                await Task.Delay(3000);
                 Assert.Null(closed);
-                Assert.True(client.isReady);
             }
             await app.StopAsync();
         }

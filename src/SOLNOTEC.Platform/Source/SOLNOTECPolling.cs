@@ -183,7 +183,7 @@ namespace SOLNOTEC.Support
                 timer(resumeValue);       //cancel current timer, setup new timer at current resume value
             }
 
-            
+            ThreadPool.QueueUserWorkItem(new WaitCallback(pollQueued));
         }
 
         public void Failed()
