@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.EntityModel;
@@ -235,6 +237,17 @@ namespace IntelliFire.Tests
             Assert.Equal(-1, IntelliFireFireplace.readLong(payload, "e", -1));
             Assert.Equal(-1, IntelliFireFireplace.readLong(payload, "f", -1));
             Assert.Equal(-1, IntelliFireFireplace.readLong(payload, "g", -1));
+        }
+
+        [Fact]
+        public void everyStringTableIdUsedHasItsText()
+        {
+            string src = Path.Combine(AppContext.BaseDirectory, "../../../../../src");
+            List<int> ids = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+                .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"ai\.im\((\d+)\)").Select(match => int.Parse(match.Groups[1].Value)))
+                .Distinct().ToList();
+            Assert.Equal(150, ids.Count);
+            Assert.DoesNotContain(ids, id => ai.im(id) == string.Empty);
         }
     }
 }
