@@ -2,7 +2,6 @@
 // Only the types and members that the driver and the SOLNOTEC/CPLLC layer call; written from those callers.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;

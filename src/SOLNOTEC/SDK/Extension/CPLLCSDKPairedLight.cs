@@ -1,4 +1,3 @@
-using System;
 using SOLNOTEC.BaseClass;
 
 namespace SOLNOTEC.SDK.Extension
