@@ -43,8 +43,6 @@ namespace IntelliFireStandIn
         public int modulePort { get; private set; } = 80;
         public int cloudPort { get; private set; }
         public string cloudUrl => "http://127.0.0.1:" + cloudPort;  // the driver's Mock Url
-        public bool moduleRunning { get { lock (sync) return module != null; } }
-        public bool cloudRunning { get { lock (sync) return cloud != null; } }
 
         public StandIn(bool defaultFireplace = true)
         {
@@ -166,12 +164,6 @@ namespace IntelliFireStandIn
         public void stopCloud()
         {
             lock (sync) { cloud?.Stop(); cloud = null; }
-        }
-
-        // Ends every cloud session: the next call with old cookies gets 403 (the driver must sign in again)
-        public void endSessions()
-        {
-            lock (sync) sessions.Clear();
         }
 
         void serveCloud(HttpListenerContext ctx)
