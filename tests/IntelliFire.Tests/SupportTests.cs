@@ -95,7 +95,7 @@ namespace IntelliFire.Tests
             lock (fired) { Assert.Equal(new[] { "due", "added" }, fired); }
         }
 
-        [Fact] // Search queries the SDDP group and reads the answering device's headers (raw option: IP_MULTICAST_ALL off)
+        [Fact] // Search queries the SDDP group and returns only the answering device, with its headers, not the closing socket's empty read (raw option: IP_MULTICAST_ALL off)
         public void Sddp_Search_FindsAnsweringDevice()
         {
             using var responder = new UdpClient();
@@ -119,8 +119,7 @@ namespace IntelliFire.Tests
                 catch (Exception) { }
             });
             var found = new SOLNOTECSddp().Search(null, 1);
-            Assert.NotEmpty(found);
-            Assert.Equal(("127.0.0.1", "x", "y", "z"), (found[0].Address, found[0].Type, found[0].Manufacturer, found[0].Model));
+            Assert.Equal(new[] { ("127.0.0.1", "x", "y", "z") }, found.Select(d => (d.Address, d.Type, d.Manufacturer, d.Model)).Distinct());
         }
 
         [Fact] // handshake readies the client, a hub invocation arrives with its arguments, pongs outlive the client timeout (armed by the client's first message)

@@ -64,6 +64,7 @@ namespace SOLNOTEC.Support
                 {
                     IPEndPoint source = new IPEndPoint(IPAddress.Any, 0);
                     string text = Encoding.UTF8.GetString(socket.Receive(ref source));
+                    lock (locked) { if (udp != socket) { return; } }     //stopped: the empty read of a closing socket
 
                     onMessageReceivedFrom?.Invoke(source, text);
                 }

@@ -70,6 +70,7 @@ namespace SOLNOTEC.Support
                 {
                     IPEndPoint source = new IPEndPoint(IPAddress.Any, 0);
                     string text = Encoding.UTF8.GetString(udp.Receive(ref source));
+                    if (disposed) { return; }      //the empty read of a closing socket
 
                     if (traceRx) { onConsole?.Invoke(string.Format("udp/rx {0} {1}", source, text)); }
 
