@@ -534,7 +534,9 @@ namespace SOLNOTEC.Devices
                         listener.onMessageReceivedFrom = (address, text) => {
                             lock (addresses)
                             {
-                                addresses.Add(replyAddress(text) is var r && r != "" ? r : address.Address.ToString());
+                                string reply = replyAddress(text);
+
+                                addresses.Add(reply != string.Empty ? reply : address.Address.ToString());
                             }
                         };
 

@@ -9,14 +9,12 @@ namespace SOLNOTEC.SDK.Device
     {
         public Action<string> onConsole;
 
-        protected readonly ICPLLCOwner owner;
         protected readonly SOLNOTECListButtonsDevice cpp;
         protected readonly object objExtension;
         protected readonly CPLLCSDKExtensionUIButtonList _list;
 
         public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
         {
-            this.owner = owner;
             cpp = device;
             objExtension = this;
             onConsole = owner?.isTesting ?? true ? device.onConsole : null;

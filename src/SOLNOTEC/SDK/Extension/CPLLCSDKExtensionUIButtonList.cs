@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace SOLNOTEC.SDK.Extension
@@ -6,24 +5,15 @@ namespace SOLNOTEC.SDK.Extension
     // A list of numbered buttons on a device's UI
     public class CPLLCSDKExtensionUIButtonList
     {
-        public Action<string> onConsole;
-
-        protected readonly object extension;
-        protected readonly string coverType;
         protected readonly List<CPLLCSDKUIXButton> buttons = new List<CPLLCSDKUIXButton>();
 
         public CPLLCSDKExtensionUIButtonList(object extension, string coverType, int firstIndex, string item, int number)
         {
-            this.extension = extension;
-            this.coverType = coverType;
-
             for (int i = 0; i < number; i++)
             {
                 buttons.Add(new CPLLCSDKUIXButton() { index = firstIndex + i, id = item + (i + 1), text = item + " " + (i + 1) });
             }
         }
-
-        public List<CPLLCSDKUIXButton> Buttons => buttons;
     }
 
     // Interlocked list: one item current at a time
@@ -37,8 +27,6 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setMode(string mode)
         {
-            onConsole?.Invoke($"CPLLCSDKExtensionUIListInterlock setMode {mode}");
-
             if (!buttons.Exists(button => button.id == mode)) return;
 
             foreach (CPLLCSDKUIXButton button in buttons)

@@ -5,12 +5,10 @@ namespace SOLNOTEC.SDK.Extension
     // The fireplace as the host sees it: follows its device's state, hands commands to the device
     public class CPLLCSDKPairedFirePlace : SOLNOTECFirePlaceDevice
     {
-        private readonly ICPLLCOwner owner;
         private readonly SOLNOTECFirePlaceDevice device;
 
         public CPLLCSDKPairedFirePlace(ICPLLCOwner owner, SOLNOTECFirePlaceDevice device, bool console)
         {
-            this.owner = owner;
             this.device = device;
             onConsole = console ? device.onConsole : null;
 

@@ -5,12 +5,10 @@ namespace SOLNOTEC.SDK.Extension
     // The light as the host sees it: follows its device's state, hands commands to the device
     public class CPLLCSDKPairedLight : SOLNOTECLightDevice
     {
-        private readonly ICPLLCOwner owner;
         private readonly SOLNOTECLightDevice device;
 
         public CPLLCSDKPairedLight(ICPLLCOwner owner, SOLNOTECLightDevice device, bool console, string extra)
         {
-            this.owner = owner;
             this.device = device;
             onConsole = console ? device.onConsole : null;
             UxCategory = extra ?? "Light";
@@ -36,11 +34,6 @@ namespace SOLNOTEC.SDK.Extension
             isInitialized = Device.isInitialized;
             isDimmable = Device.isDimmable;
             I = Device.I;
-        }
-
-        public override string ToString()
-        {
-            return Device.ToString();
         }
 
         public override void setOn() { Device.setOn(); refresh(); }
