@@ -27,8 +27,6 @@ namespace Crestron.DeviceDrivers.SDK
 
         public Dictionary<string, object> PairedDevices { get; } = new Dictionary<string, object>();
 
-        public Action<string, string, object> onPaired;
-
         public IDictionary<string, DriverEntityValue> Stored => stored;
 
         // Creates the driver; one configured before is given its stored values again (Initial)
@@ -46,8 +44,6 @@ namespace Crestron.DeviceDrivers.SDK
                 {
                     PairedDevices[id] = device;
                 }
-
-                onPaired?.Invoke(id, category, device);
             };
 
             if (appliedStep == null)

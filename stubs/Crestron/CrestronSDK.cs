@@ -24,7 +24,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
 
         public static implicit operator DriverEntityValue(string value) => new DriverEntityValue(value);
         public static implicit operator DriverEntityValue(bool value) => new DriverEntityValue(value);
-        public static implicit operator DriverEntityValue(double value) => new DriverEntityValue(value);
 
         public override string ToString() => Value?.ToString() ?? string.Empty;
     }
@@ -141,11 +140,8 @@ namespace Crestron.DeviceDrivers.SDK
 
         public DelegateDataDrivenConfigurationController(ConfigurationArgs args, Func<ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply)
         {
-            Args = args;
             this.apply = apply;
         }
-
-        public ConfigurationArgs Args { get; }
 
         public override ConfigurationItemErrors ApplyConfiguration(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {

@@ -66,8 +66,6 @@ namespace IntelliFireStandIn
 
         public long get(string key) { lock (sync) return numbers[key]; }
 
-        public List<int> errorCodes() { lock (sync) return errors.ToList(); }
-
         // The module's /poll JSON (the cloud's poll_post gives the same)
         public string poll()
         {
@@ -183,7 +181,7 @@ namespace IntelliFireStandIn
             Monitor.PulseAll(sync);
         }
 
-        static long number(string text)
+        internal static long number(string text)
         {
             if (!long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long v)) throw new ArgumentException("not a number: " + text);
             return v;

@@ -253,9 +253,7 @@ namespace IntelliFireStandIn
             try
             {
                 if (!known) throw new ArgumentException("unknown " + via + " command " + command);
-                if (!long.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long n))
-                    throw new ArgumentException("not a number: " + value);
-                log("applied " + via + " " + fp.applyCommand(command, n) + (Fireplaces.Count > 1 ? " on " + fp.serial : ""));
+                log("applied " + via + " " + fp.applyCommand(command, Fireplace.number(value)) + (Fireplaces.Count > 1 ? " on " + fp.serial : ""));
                 reply(ctx, 204);
             }
             catch (ArgumentException e)
