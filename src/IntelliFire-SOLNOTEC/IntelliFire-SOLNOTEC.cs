@@ -8,6 +8,7 @@ namespace SOLNOTEC.Devices
   {
     public const string cUrl = "https://iftapi.net";
     public const string cForm = "application/x-www-form-urlencoded";
+    public const string cJson = "application/json";
     public const int cTimeout = 15;
     public const int cLongPoll = 61;
 
@@ -286,7 +287,7 @@ namespace SOLNOTEC.Devices
             if (client is null)
               return false;
 
-            client.postString("/api/device/" + serial + "/apply_command", string.Format("{{\"command\":\"{0}\",\"value\":{1}}}", command, value), null, cForm);
+            client.postString("/api/device/" + serial + "/apply_command", new JObject { { "command", command }, { "value", value } }.ToString(Newtonsoft.Json.Formatting.None), null, cJson);
             lastStatus = status(client);
 
             if (lastStatus == 204 || lastStatus == 200)

@@ -205,6 +205,7 @@ namespace IntelliFireStandIn
                 string text = body(ctx);
                 try
                 {
+                    if (ctx.Request.ContentType?.StartsWith("application/json") != true) throw new FormatException();   // a body is read as its declared type
                     JObject o = JObject.Parse(text);
                     JToken c = o["command"], v = o["value"];
                     if (c == null || c.Type != JTokenType.String || v == null || (v.Type != JTokenType.Integer && v.Type != JTokenType.String)) throw new FormatException();
