@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public static string uiSingular(string input)
         {
-            return input.TrimEnd(new char[] { 's' });
+            return input.EndsWith('s') ? input.Substring(0, input.Length - 1) : input;
         }
 
         public static string bind(string property)

@@ -157,6 +157,11 @@ namespace IntelliFire.Tests
             standIn.change("fanspeed 2");
             fireplace.pollingUpdate();
             Assert.True(waitFor(() => fireplace.fanIsOn && fireplace.fanSpeed.value == 2, 3));
+
+            standIn.change("fw_ver_str 1.0.2");       // read by a poll, though no reported state changes
+            poll();
+            fireplace.pollingUpdate();
+            Assert.Equal("1.0.2", fireplace.FirmwareVersion);
         }
 
         [Fact]

@@ -73,6 +73,6 @@ namespace SOLNOTEC.SDK.Extension
         public override void setThermostat(bool on) { Device.setThermostat(on); refresh(); }
         public override void setSetpoint(double temp) { Device.setSetpoint(temp); refresh(); }
         public override void setSleepTimer(long seconds) { Device.setSleepTimer(seconds); refresh(); }
-        public override void pollingUpdate() { Device.pollingUpdate(); }
+        public override void pollingUpdate() { Device.pollingUpdate(); refresh(); }
     }
 }

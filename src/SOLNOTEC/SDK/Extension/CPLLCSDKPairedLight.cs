@@ -29,6 +29,8 @@ namespace SOLNOTEC.SDK.Extension
             Manufacturer = Device.Manufacturer;
             Model = Device.Model;
             SerialNumber = Device.SerialNumber;
+            FirmwareVersion = Device.FirmwareVersion;
+            Address = Device.Address;
             isOn = Device.isOn;
             isAvailable = Device.isAvailable;
             isInitialized = Device.isInitialized;

@@ -157,16 +157,16 @@ namespace SOLNOTEC.SDK.Platform
         {
             onConsole?.Invoke("Hand Paired Devices");
 
-            List<KeyValuePair<string, SOLNOTECBaseDevice>> fresh;
+            List<(string key, string category, SOLNOTECBaseDevice device)> fresh;
 
             lock (pairedLock)
             {
-                fresh = paired.Where(item => handed.Add(item.Key)).ToList();
+                fresh = paired.Where(item => handed.Add(item.Key)).Select(item => (item.Key, categories[item.Key], item.Value)).ToList();
             }
 
-            foreach (KeyValuePair<string, SOLNOTECBaseDevice> item in fresh)
+            foreach ((string key, string category, SOLNOTECBaseDevice device) in fresh)
             {
-                AddPairedDevice(item.Key, categories[item.Key], item.Value);
+                AddPairedDevice(key, category, device);
             }
         }
 
