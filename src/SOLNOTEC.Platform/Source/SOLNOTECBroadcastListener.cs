@@ -40,9 +40,11 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("listener/start " + port);
 
+            UdpClient created = null;
+
             try
             {
-                UdpClient created = new UdpClient(AddressFamily.InterNetwork);
+                created = new UdpClient(AddressFamily.InterNetwork);
                 created.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 created.Client.Bind(new IPEndPoint(IPAddress.Any, port));
 
@@ -52,6 +54,7 @@ namespace SOLNOTEC.Support
             }
             catch (Exception e)
             {
+                lock (locked) { if (udp != created) { created?.Close(); } }     //not bound: release the socket
                 onException?.Invoke("listener/start", e);
             }
         }

@@ -39,13 +39,21 @@ namespace SOLNOTEC.Support
 
             udp = new UdpClient(AddressFamily.InterNetwork);
 
-            if (exclusive) { udp.ExclusiveAddressUse = true; }
-            if (reuse) { udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); }
-            udp.EnableBroadcast = broadcast;
+            try
+            {
+                if (exclusive) { udp.ExclusiveAddressUse = true; }
+                if (reuse) { udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); }
+                udp.EnableBroadcast = broadcast;
 
-            udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
 
-            if (multicast) { udp.JoinMulticastGroup(IPAddress.Parse(address)); }
+                if (multicast) { udp.JoinMulticastGroup(IPAddress.Parse(address)); }
+            }
+            catch
+            {
+                udp.Close();        //the caller gets no object to dispose
+                throw;
+            }
         }
 
         public void Start()
