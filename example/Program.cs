@@ -78,11 +78,11 @@ public static class Program
             case "reset": ((IntelliFireFireplace)fireplace.Device).setSoftReset(); break;
             case "beep": ((IntelliFireFireplace)fireplace.Device).setBeep(); break;
             case "refresh": fireplace.pollingUpdate(); break;
-            case "show": shown.Clear(); break;
+            case "show": lock (shown) { shown.Clear(); } break;
             case "restart":
                 ConfigurationItemErrors errors = home.restart();
                 Console.WriteLine(errors == null ? "restarted" : "errors: " + string.Join(", ", errors.Select(item => item.Key + "=" + item.Value)));
-                shown.Clear();
+                lock (shown) { shown.Clear(); }
                 break;
             default:
                 Console.WriteLine("commands: on, off, flame N, fan N|on|off, pilot on|off, thermostat on|off, setpoint N, timer SECONDS, light on|off|N, reset, beep, refresh, show, restart, quit");
