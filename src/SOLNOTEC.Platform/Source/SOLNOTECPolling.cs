@@ -300,7 +300,7 @@ namespace SOLNOTEC.Support
             if (force) { Volatile.Write(ref timerRequired, 1); }   //preserve the force-fire hint across the busy retry
             if (Interlocked.Exchange(ref timerRunning, 1) == 1) {
                 if (onConsole != null) { onConsole(string.Format("polling/busy f:{0}", force)); } return; }
-            Volatile.Write(ref timerRequired, 0);                  //set before the busy test, so a finishing callback sees it; the run about to start serves it
+            Volatile.Write(ref timerRequired, 0);                  //the run about to start serves the requests made so far
 
             if (!lowPriority) { execute(); return; }                //runs directly on the timer thread
 
