@@ -249,10 +249,10 @@ namespace IntelliFire.Tests
         {
             string src = Path.Combine(AppContext.BaseDirectory, "../../../../../src");
             List<int> ids = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
-                .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"ai\.im\((\d+)\)").Select(match => int.Parse(match.Groups[1].Value)))
+                .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"IntelliFireTexts\.lookup\((\d+)\)").Select(match => int.Parse(match.Groups[1].Value)))
                 .Distinct().ToList();
             Assert.Equal(150, ids.Count);
-            Assert.DoesNotContain(ids, id => ai.im(id) == string.Empty);
+            Assert.DoesNotContain(ids, id => IntelliFireTexts.lookup(id) == string.Empty);
         }
     }
 }

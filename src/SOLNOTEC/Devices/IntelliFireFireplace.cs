@@ -27,19 +27,19 @@ namespace SOLNOTEC.Devices
 
         public static readonly Dictionary<int, string> errorCodes = new Dictionary<int, string>()
         {
-            { 2, ai.im(389861811) },
-            { 130, ai.im(389861811) },
-            { 4, ai.im(389861803) },
-            { 6, ai.im(389861785) },
-            { 64, ai.im(389861769) },
-            { 129, ai.im(389861731) },
-            { 145, ai.im(389861731) },
-            { 132, ai.im(389861720) },
-            { 133, ai.im(389861704) },
-            { 134, ai.im(389861695) },
-            { 144, ai.im(389861649) },
-            { 642, ai.im(389861637) },
-            { 3269, ai.im(389861117) }
+            { 2, IntelliFireTexts.lookup(389861811) },
+            { 130, IntelliFireTexts.lookup(389861811) },
+            { 4, IntelliFireTexts.lookup(389861803) },
+            { 6, IntelliFireTexts.lookup(389861785) },
+            { 64, IntelliFireTexts.lookup(389861769) },
+            { 129, IntelliFireTexts.lookup(389861731) },
+            { 145, IntelliFireTexts.lookup(389861731) },
+            { 132, IntelliFireTexts.lookup(389861720) },
+            { 133, IntelliFireTexts.lookup(389861704) },
+            { 134, IntelliFireTexts.lookup(389861695) },
+            { 144, IntelliFireTexts.lookup(389861649) },
+            { 642, IntelliFireTexts.lookup(389861637) },
+            { 3269, IntelliFireTexts.lookup(389861117) }
         };
 
         #endregion
@@ -71,13 +71,13 @@ namespace SOLNOTEC.Devices
 
             ID = fireplaceId;
             SerialNumber = fireplaceId;
-            Name = String.IsNullOrEmpty(fireplaceName) ? ai.im(389861391) + fireplaceId : fireplaceName;
+            Name = String.IsNullOrEmpty(fireplaceName) ? IntelliFireTexts.lookup(389861391) + fireplaceId : fireplaceName;
 
             setBrand(brand ?? String.Empty);
             setApiKey(apiKey ?? String.Empty);
 
-            Manufacturer = ai.im(389861884);
-            Model = String.IsNullOrEmpty(brand) ? ai.im(389861827) : brand + ai.im(389861842);
+            Manufacturer = IntelliFireTexts.lookup(389861884);
+            Model = String.IsNullOrEmpty(brand) ? IntelliFireTexts.lookup(389861827) : brand + IntelliFireTexts.lookup(389861842);
 
             isAvailable = false; // Not available until a local connection is made
 
@@ -166,7 +166,7 @@ namespace SOLNOTEC.Devices
 
         public override string ToString()
         {
-            return String.Format(ai.im(389861086), Name, State, setpoint.value, Address, isAvailable);
+            return String.Format(IntelliFireTexts.lookup(389861086), Name, State, setpoint.value, Address, isAvailable);
         }
 
         #endregion
@@ -190,7 +190,7 @@ namespace SOLNOTEC.Devices
 
         internal void setAddress(string ipAddress)
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389861033) + ipAddress + ai.im(389863656));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389861033) + ipAddress + IntelliFireTexts.lookup(389863656));
 
             lock (apiLock)
             {
@@ -198,7 +198,7 @@ namespace SOLNOTEC.Devices
                 http = null;
 
                 Address = ipAddress ?? String.Empty;
-                URL = (Address == String.Empty) ? String.Empty : ai.im(389863346) + Address + ai.im(389863356);
+                URL = (Address == String.Empty) ? String.Empty : IntelliFireTexts.lookup(389863346) + Address + IntelliFireTexts.lookup(389863356);
 
                 if (Address == String.Empty) return;
 
@@ -207,13 +207,13 @@ namespace SOLNOTEC.Devices
                     onConsole = onConsole
                 };
 
-                http.Link(URL, 5, ai.im(389863332));
+                http.Link(URL, 5, IntelliFireTexts.lookup(389863332));
             }
         }
 
         internal void setFeatures(bool featureFan, bool featureLight, bool featureThermostat)
         {
-            onConsole?.Invoke(String.Format(ai.im(389861016), Name, featureFan, featureLight, featureThermostat));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389861016), Name, featureFan, featureLight, featureThermostat));
 
             lock (apiLock)
             {
@@ -229,7 +229,7 @@ namespace SOLNOTEC.Devices
 
         internal void notifyChanged(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860958) + device.ID);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860958) + device.ID);
 
             controller.abq(device);
         }
@@ -247,7 +247,7 @@ namespace SOLNOTEC.Devices
 
         internal void disconnect()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860942));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860942));
 
             lock (apiLock)
             {
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
         // Reads the fireplace's own web interface
         internal JObject readLocal()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860926) + Address);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860926) + Address);
 
             try
             {
@@ -272,7 +272,7 @@ namespace SOLNOTEC.Devices
                     SOLNOTECHttp conn = http;
                     if (conn == null) return null;
 
-                    string body = conn.getString(ai.im(389863327), 1);
+                    string body = conn.getString(IntelliFireTexts.lookup(389863327), 1);
                     if (conn.Response == null || conn.Response.StatusCode != HttpStatusCode.OK || String.IsNullOrEmpty(body)) return null;
 
                     return JObject.Parse(body);
@@ -280,7 +280,7 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception e)
             {
-                onException?.Invoke(ai.im(389861050) + Name + ai.im(389860909), e);
+                onException?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860909), e);
             }
 
             return null;
@@ -299,7 +299,7 @@ namespace SOLNOTEC.Devices
             if (Int64.TryParse(sVal, NumberStyles.Integer, CultureInfo.InvariantCulture, out lVal)) return lVal;
             if (Double.TryParse(sVal, NumberStyles.Float, CultureInfo.InvariantCulture, out dVal)) return (long)Math.Round(dVal);
 
-            if (String.Equals(sVal, ai.im(389860867), StringComparison.OrdinalIgnoreCase)) return 1;
+            if (String.Equals(sVal, IntelliFireTexts.lookup(389860867), StringComparison.OrdinalIgnoreCase)) return 1;
 
             return defaultValue;
         }
@@ -307,13 +307,13 @@ namespace SOLNOTEC.Devices
         internal static string readIpAddress(JObject payload)
         {
             if (payload == null) return String.Empty;
-            return ((string)payload[ai.im(389863130)] ?? String.Empty).Trim();
+            return ((string)payload[IntelliFireTexts.lookup(389863130)] ?? String.Empty).Trim();
         }
 
         // Maps a decoded payload into this instance + its light child (hierarchy: fireplace -> light)
         internal void applyPayload(JObject payload, bool fromModule)
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860878) + (fromModule ? ai.im(389861349) : ai.im(389861369)));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860878) + (fromModule ? IntelliFireTexts.lookup(389861349) : IntelliFireTexts.lookup(389861369)));
             if (payload == null) return;
 
             try
@@ -322,34 +322,34 @@ namespace SOLNOTEC.Devices
                 {
                     IntelliFireState state = new IntelliFireState();
 
-                    state.setPower(readLong(payload, ai.im(389861334), 0) != 0);
-                    state.setPilot(readLong(payload, ai.im(389861314), 0) != 0);
-                    state.setHot(readLong(payload, ai.im(389861326), 0) != 0);
+                    state.setPower(readLong(payload, IntelliFireTexts.lookup(389861334), 0) != 0);
+                    state.setPilot(readLong(payload, IntelliFireTexts.lookup(389861314), 0) != 0);
+                    state.setHot(readLong(payload, IntelliFireTexts.lookup(389861326), 0) != 0);
 
-                    state.setHeight((int)Math.Max(0, Math.Min(cMaxHeight, readLong(payload, ai.im(389861300), 0))));
-                    state.setFanSpeed((int)Math.Max(0, Math.Min(cMaxFan, readLong(payload, ai.im(389861281), 0))));
-                    state.setLight((int)Math.Max(0, Math.Min(cMaxLight, readLong(payload, ai.im(389863043), 0))));
-                    state.setThermostat(readLong(payload, ai.im(389863055), 0) != 0);
-                    state.setSetpoint((int)readLong(payload, ai.im(389861264), 0));
-                    state.setTemperature((int)readLong(payload, ai.im(389861251), 0));
-                    state.setTimer(readLong(payload, ai.im(389861233), 0) != 0);
-                    state.setTimeRemaining((int)readLong(payload, ai.im(389861245), 0));
-                    state.setPrepurge((int)readLong(payload, ai.im(389861201), 0));
-                    state.setBattery((int)readLong(payload, ai.im(389861184), 0));
+                    state.setHeight((int)Math.Max(0, Math.Min(cMaxHeight, readLong(payload, IntelliFireTexts.lookup(389861300), 0))));
+                    state.setFanSpeed((int)Math.Max(0, Math.Min(cMaxFan, readLong(payload, IntelliFireTexts.lookup(389861281), 0))));
+                    state.setLight((int)Math.Max(0, Math.Min(cMaxLight, readLong(payload, IntelliFireTexts.lookup(389863043), 0))));
+                    state.setThermostat(readLong(payload, IntelliFireTexts.lookup(389863055), 0) != 0);
+                    state.setSetpoint((int)readLong(payload, IntelliFireTexts.lookup(389861264), 0));
+                    state.setTemperature((int)readLong(payload, IntelliFireTexts.lookup(389861251), 0));
+                    state.setTimer(readLong(payload, IntelliFireTexts.lookup(389861233), 0) != 0);
+                    state.setTimeRemaining((int)readLong(payload, IntelliFireTexts.lookup(389861245), 0));
+                    state.setPrepurge((int)readLong(payload, IntelliFireTexts.lookup(389861201), 0));
+                    state.setBattery((int)readLong(payload, IntelliFireTexts.lookup(389861184), 0));
 
-                    state.setFeatureLight(readLong(payload, ai.im(389861170), 0) != 0);
-                    state.setFeatureFan(readLong(payload, ai.im(389861158), 0) != 0);
-                    state.setFeatureThermostat(readLong(payload, ai.im(389861140), 0) != 0);
-                    state.setPowerVent(readLong(payload, ai.im(389861133), 0) != 0);
-                    state.setIpAddress(((string)payload[ai.im(389860578)] ?? String.Empty).Trim());
-                    state.setConnectionQuality((int)readLong(payload, ai.im(389860561), readLong(payload, ai.im(389860558), 0)));
-                    state.setDowntime((int)readLong(payload, ai.im(389860526), readLong(payload, ai.im(389860505), 0)));
-                    state.setUptime((int)readLong(payload, ai.im(389860467), readLong(payload, ai.im(389860476), 0)));
+                    state.setFeatureLight(readLong(payload, IntelliFireTexts.lookup(389861170), 0) != 0);
+                    state.setFeatureFan(readLong(payload, IntelliFireTexts.lookup(389861158), 0) != 0);
+                    state.setFeatureThermostat(readLong(payload, IntelliFireTexts.lookup(389861140), 0) != 0);
+                    state.setPowerVent(readLong(payload, IntelliFireTexts.lookup(389861133), 0) != 0);
+                    state.setIpAddress(((string)payload[IntelliFireTexts.lookup(389860578)] ?? String.Empty).Trim());
+                    state.setConnectionQuality((int)readLong(payload, IntelliFireTexts.lookup(389860561), readLong(payload, IntelliFireTexts.lookup(389860558), 0)));
+                    state.setDowntime((int)readLong(payload, IntelliFireTexts.lookup(389860526), readLong(payload, IntelliFireTexts.lookup(389860505), 0)));
+                    state.setUptime((int)readLong(payload, IntelliFireTexts.lookup(389860467), readLong(payload, IntelliFireTexts.lookup(389860476), 0)));
 
                     state.setUpdated(DateTime.UtcNow);
                     state.setFromModule(fromModule);
 
-                    JArray errorsArray = payload[ai.im(389860432)] as JArray;
+                    JArray errorsArray = payload[IntelliFireTexts.lookup(389860432)] as JArray;
                     if (errorsArray != null)
                     {
                         foreach (JToken entry in errorsArray)
@@ -359,10 +359,10 @@ namespace SOLNOTEC.Devices
                         }
                     }
 
-                    String firmware = (string)payload[ai.im(389860445)] ?? (string)payload[ai.im(389860402)] ?? String.Empty;
+                    String firmware = (string)payload[IntelliFireTexts.lookup(389860445)] ?? (string)payload[IntelliFireTexts.lookup(389860402)] ?? String.Empty;
                     if (firmware != String.Empty) FirmwareVersion = firmware;
 
-                    String moduleName = ((string)payload[ai.im(389863111)] ?? String.Empty).Trim();
+                    String moduleName = ((string)payload[IntelliFireTexts.lookup(389863111)] ?? String.Empty).Trim();
                     if (moduleName != String.Empty && !isEstablished) Name = moduleName;
 
                     setState(state);
@@ -392,7 +392,7 @@ namespace SOLNOTEC.Devices
                     roomTemp = state.temperature;
                     sleepTimer = state.timer ? state.timeRemaining : 0;
 
-                    errors = state.errors.Select(code => errorCodes.TryGetValue(code, out String text) ? text : (ai.im(389860439) + code.ToString())).Distinct().ToList(); // Error text by module sub-error
+                    errors = state.errors.Select(code => errorCodes.TryGetValue(code, out String text) ? text : (IntelliFireTexts.lookup(389860439) + code.ToString())).Distinct().ToList(); // Error text by module sub-error
                 }
 
                 Light?.setLevel(State.light);
@@ -400,14 +400,14 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception e)
             {
-                onException?.Invoke(ai.im(389861050) + Name + ai.im(389860396), e);
+                onException?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860396), e);
             }
         }
 
         internal void updateAvailability()
         {
             bool avail = getReachable() && !State.isOfflineError;
-            onConsole?.Invoke(String.Format(ai.im(389860382), Name, avail));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860382), Name, avail));
             isAvailable = avail;
 
             IntelliFireLight light = Light;
@@ -417,7 +417,7 @@ namespace SOLNOTEC.Devices
         // The error state exposed as data: the module's sub-error list mapped to human-readable text
         public List<string> errorText()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860835));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860835));
             return errors.ToList();
         }
 
@@ -426,7 +426,7 @@ namespace SOLNOTEC.Devices
         {
             byte[] keyBytes = hexDecode(apiKey);
             byte[] challengeBytes = hexDecode(challenge);
-            byte[] payloadBytes = Encoding.UTF8.GetBytes(string.Format(ai.im(389860817), command, value));
+            byte[] payloadBytes = Encoding.UTF8.GetBytes(string.Format(IntelliFireTexts.lookup(389860817), command, value));
 
             byte[] firstHash;
             using (SHA256 sha = SHA256.Create()) firstHash = sha.ComputeHash(keyBytes.Concat(challengeBytes).Concat(payloadBytes).ToArray());
@@ -434,7 +434,7 @@ namespace SOLNOTEC.Devices
             byte[] secondHash;
             using (SHA256 sha = SHA256.Create()) secondHash = sha.ComputeHash(keyBytes.Concat(firstHash).ToArray());
 
-            return String.Concat(secondHash.Select(b => b.ToString(ai.im(389860753))));
+            return String.Concat(secondHash.Select(b => b.ToString(IntelliFireTexts.lookup(389860753))));
         }
 
         // Hex-encoded ASCII -> raw bytes
@@ -451,7 +451,7 @@ namespace SOLNOTEC.Devices
         // Sends one challenge-signed command to the local module; a 403 (stale challenge) is retried with a fresh challenge
         private bool sendLocal(string name, long value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860790), Name, name, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860790), Name, name, value));
 
             string userId = controller.userId;
             if (ApiKey == String.Empty || userId == String.Empty) return false;
@@ -465,11 +465,11 @@ namespace SOLNOTEC.Devices
 
                     for (int attempt = 0; attempt < 3; attempt++)
                     {
-                        string challenge = (conn.getString(ai.im(389860767), 1) ?? String.Empty).Trim();
+                        string challenge = (conn.getString(IntelliFireTexts.lookup(389860767), 1) ?? String.Empty).Trim();
                         if (challenge == String.Empty || conn.Response == null || conn.Response.StatusCode != HttpStatusCode.OK) return false;
 
                         string signature = response(ApiKey, challenge, name, value);
-                        conn.postString(ai.im(389860723), String.Format(ai.im(389860734), name, value, userId, signature), null, ai.im(389862030));
+                        conn.postString(IntelliFireTexts.lookup(389860723), String.Format(IntelliFireTexts.lookup(389860734), name, value, userId, signature), null, IntelliFireTexts.lookup(389862030));
 
                         int status = conn.Response == null ? 0 : (int)conn.Response.StatusCode;
                         if (status >= 200 && status < 300) return true;
@@ -479,7 +479,7 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception e)
             {
-                onException?.Invoke(ai.im(389861050) + Name + ai.im(389860684), e);
+                onException?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860684), e);
             }
 
             return false;
@@ -487,7 +487,7 @@ namespace SOLNOTEC.Devices
 
         internal bool sendCommand(string name, string cloudName, long value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860642), Name, name, cloudName, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860642), Name, name, cloudName, value));
 
             lock (commandLock)
             {
@@ -496,7 +496,7 @@ namespace SOLNOTEC.Devices
 
                 if (!accepted)
                 {
-                    controller.onError?.Invoke(String.Format(ai.im(389860618), Name, name, value));
+                    controller.onError?.Invoke(String.Format(IntelliFireTexts.lookup(389860618), Name, name, value));
                 }
 
                 return accepted;
@@ -515,9 +515,9 @@ namespace SOLNOTEC.Devices
 
         public override void setClose()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860021));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860021));
 
-            if (!sendCommand(ai.im(389861334), ai.im(389861334), 1)) return; // Fireplace on
+            if (!sendCommand(IntelliFireTexts.lookup(389861334), IntelliFireTexts.lookup(389861334), 1)) return; // Fireplace on
 
             isOn = true;
             notify();
@@ -525,9 +525,9 @@ namespace SOLNOTEC.Devices
 
         public override void setOpen()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860015));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860015));
 
-            if (!sendCommand(ai.im(389861334), ai.im(389861334), 0)) return;
+            if (!sendCommand(IntelliFireTexts.lookup(389861334), IntelliFireTexts.lookup(389861334), 0)) return;
 
             isOn = false;
             notify();
@@ -535,10 +535,10 @@ namespace SOLNOTEC.Devices
 
         public override void setFlame(long value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389859969), Name, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389859969), Name, value));
 
             value = Math.Max(1, Math.Min(5, value));
-            if (!sendCommand(ai.im(389859941), ai.im(389861300), value - 1)) return; // Flame is exposed 1-5, module 0-4
+            if (!sendCommand(IntelliFireTexts.lookup(389859941), IntelliFireTexts.lookup(389861300), value - 1)) return; // Flame is exposed 1-5, module 0-4
 
             flame.value = value;
             notify();
@@ -546,22 +546,22 @@ namespace SOLNOTEC.Devices
 
         public override void setFanOn()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389859928));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389859928));
             setFanSpeed(lastFanSpeed); // Back to the remembered manual speed
         }
 
         public override void setFanOff()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389859913));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389859913));
             setFanSpeed(0);
         }
 
         public override void setFanSpeed(long value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389859903), Name, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389859903), Name, value));
 
             value = Math.Max(0, Math.Min(cMaxFan, value));
-            if (!sendCommand(ai.im(389859846), ai.im(389861281), value)) return; // 0 = off, otherwise 1-4
+            if (!sendCommand(IntelliFireTexts.lookup(389859846), IntelliFireTexts.lookup(389861281), value)) return; // 0 = off, otherwise 1-4
 
             fanIsOn = value > 0;
             if (value > 0)
@@ -575,10 +575,10 @@ namespace SOLNOTEC.Devices
 
         internal bool setLightLevel(long value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860342), Name, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860342), Name, value));
 
             value = Math.Max(0, Math.Min(cMaxLight, value));
-            if (!sendCommand(ai.im(389863043), ai.im(389863043), value)) return false;
+            if (!sendCommand(IntelliFireTexts.lookup(389863043), IntelliFireTexts.lookup(389863043), value)) return false;
 
             controller.abr(this);
 
@@ -587,9 +587,9 @@ namespace SOLNOTEC.Devices
 
         public override void setPilot(bool on)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860314), Name, on));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860314), Name, on));
 
-            if (!sendCommand(ai.im(389861314), ai.im(389861314), on ? 1 : 0)) return;
+            if (!sendCommand(IntelliFireTexts.lookup(389861314), IntelliFireTexts.lookup(389861314), on ? 1 : 0)) return;
 
             pilot = on;
             notify();
@@ -597,10 +597,10 @@ namespace SOLNOTEC.Devices
 
         public override void setThermostat(bool on)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860286), Name, on));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860286), Name, on));
 
             long target = on ? Math.Min(cMaxSetpoint, (long)Math.Round(setpoint.value * 100.0)) : 0; // Setpoint in 1/100 units
-            if (!sendCommand(ai.im(389860231), ai.im(389861264), target)) return;
+            if (!sendCommand(IntelliFireTexts.lookup(389860231), IntelliFireTexts.lookup(389861264), target)) return;
 
             thermostatOn = on;
             notify();
@@ -608,7 +608,7 @@ namespace SOLNOTEC.Devices
 
         public override void setSetpoint(double temp)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860221), Name, temp));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860221), Name, temp));
 
             temp = Math.Max(cMinCelsius, Math.Min(cMaxCelsius, Math.Round(temp)));
 
@@ -621,7 +621,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            if (!sendCommand(ai.im(389860231), ai.im(389861264), (long)(temp * 100.0))) return;
+            if (!sendCommand(IntelliFireTexts.lookup(389860231), IntelliFireTexts.lookup(389861264), (long)(temp * 100.0))) return;
 
             setpoint.value = temp;
             notify();
@@ -629,10 +629,10 @@ namespace SOLNOTEC.Devices
 
         public override void setSleepTimer(long seconds)
         {
-            onConsole?.Invoke(String.Format(ai.im(389860164), Name, seconds));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389860164), Name, seconds));
 
             seconds = Math.Max(0, Math.Min(cMaxTimer, (seconds / 60) * 60));
-            if (!sendCommand(ai.im(389860141), ai.im(389860141), seconds)) return;
+            if (!sendCommand(IntelliFireTexts.lookup(389860141), IntelliFireTexts.lookup(389860141), seconds)) return;
 
             sleepTimer = seconds;
             notify();
@@ -640,21 +640,21 @@ namespace SOLNOTEC.Devices
 
         public void setSoftReset()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389860102));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860102));
 
-            sendCommand(ai.im(389859579), ai.im(389859579), 1);
+            sendCommand(IntelliFireTexts.lookup(389859579), IntelliFireTexts.lookup(389859579), 1);
         }
 
         public void setBeep()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389859560));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389859560));
 
-            sendCommand(ai.im(389859544), ai.im(389859544), 1);
+            sendCommand(IntelliFireTexts.lookup(389859544), IntelliFireTexts.lookup(389859544), 1);
         }
 
         public override void pollingUpdate()
         {
-            onConsole?.Invoke(ai.im(389861050) + Name + ai.im(389859527));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389859527));
 
             controller.Refresh();
         }

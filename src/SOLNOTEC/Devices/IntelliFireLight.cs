@@ -18,10 +18,10 @@ namespace SOLNOTEC.Devices
         {
             setParent(parent);
 
-            ID = parent.ID + ai.im(389859513);
-            Name = parent.Name + ai.im(389859498);
+            ID = parent.ID + IntelliFireTexts.lookup(389859513);
+            Name = parent.Name + IntelliFireTexts.lookup(389859498);
             Manufacturer = parent.Manufacturer;
-            Model = parent.Model + ai.im(389859498);
+            Model = parent.Model + IntelliFireTexts.lookup(389859498);
             SerialNumber = parent.SerialNumber;
 
             isDimmable = true;
@@ -46,7 +46,7 @@ namespace SOLNOTEC.Devices
 
         public override string ToString()
         {
-            return String.Format(ai.im(389859479), isOn, I, isAvailable);
+            return String.Format(IntelliFireTexts.lookup(389859479), isOn, I, isAvailable);
         }
 
         #endregion
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Devices
 
         internal void setLevel(int value)
         {
-            onConsole?.Invoke(String.Format(ai.im(389859470), Name, value));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389859470), Name, value));
 
             if (value > 0) lastLevel = value;
 
@@ -69,7 +69,7 @@ namespace SOLNOTEC.Devices
 
         public override void setOn()
         {
-            onConsole?.Invoke(ai.im(389859408) + Name + ai.im(389859400));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389859408) + Name + IntelliFireTexts.lookup(389859400));
 
             if (!Parent.setLightLevel(lastLevel)) return;
             setLevel(lastLevel);
@@ -78,7 +78,7 @@ namespace SOLNOTEC.Devices
 
         public override void setOff()
         {
-            onConsole?.Invoke(ai.im(389859408) + Name + ai.im(389859386));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389859408) + Name + IntelliFireTexts.lookup(389859386));
 
             if (!Parent.setLightLevel(0)) return;
             setLevel(0);
@@ -87,7 +87,7 @@ namespace SOLNOTEC.Devices
 
         public override void setI()
         {
-            onConsole?.Invoke(String.Format(ai.im(389859365), Name, I));
+            onConsole?.Invoke(String.Format(IntelliFireTexts.lookup(389859365), Name, I));
 
             if (I <= 0)
             {

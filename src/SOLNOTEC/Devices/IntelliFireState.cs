@@ -298,7 +298,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public override string ToString()
         {
-            return string.Format(ai.im(389859342),
+            return string.Format(IntelliFireTexts.lookup(389859342),
                 power,
                 pilot,
                 hot,
@@ -310,7 +310,7 @@ namespace SOLNOTEC.Devices
                 temperature,
                 timer,
                 timeRemaining / 60,
-                string.Join(ai.im(389859780), errors));
+                string.Join(IntelliFireTexts.lookup(389859780), errors));
         }
 
         #endregion

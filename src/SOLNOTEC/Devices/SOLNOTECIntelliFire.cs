@@ -132,7 +132,7 @@ namespace SOLNOTEC.Devices
 
         public override void Dispose()
         {
-            onConsole?.Invoke(ai.im(389864265));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389864265));
 
             try
             {
@@ -160,14 +160,14 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389864265), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389864265), ex);
             }
         }
 
         public void setConsole(Action<string> console)
         {
             onConsole = console;
-            onConsole?.Invoke(ai.im(389864232));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389864232));
             polling.onConsole = console;
             Cloud.setConsole(console);
 
@@ -179,7 +179,7 @@ namespace SOLNOTEC.Devices
 
         public void Link(string username, string password, IEnumerable<string> addresses = null, string saved = "")
         {
-            onConsole?.Invoke(ai.im(389864206) + username + ai.im(389863656));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389864206) + username + IntelliFireTexts.lookup(389863656));
 
             try
             {
@@ -197,7 +197,7 @@ namespace SOLNOTEC.Devices
 
                 foreach (string address in diagnosticAddresses.Where(bb.acj.acw))
                 {
-                    onConsole?.Invoke(ai.im(389863632) + address + ai.im(389863602));
+                    onConsole?.Invoke(IntelliFireTexts.lookup(389863632) + address + IntelliFireTexts.lookup(389863602));
                     onInvalidIP?.Invoke();
                 }
 
@@ -241,7 +241,7 @@ namespace SOLNOTEC.Devices
 
                 if (Fireplaces.Count == 0 && Cloud.isSignedIn)
                 {
-                    onError?.Invoke(ai.im(389863598));
+                    onError?.Invoke(IntelliFireTexts.lookup(389863598));
                 }
 
                 isLinked = true;
@@ -250,7 +250,7 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389863545), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389863545), ex);
             }
             finally
             {
@@ -272,7 +272,7 @@ namespace SOLNOTEC.Devices
 
         private bool refreshCloud()
         {
-            onConsole?.Invoke(ai.im(389863509));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863509));
 
             try
             {
@@ -287,11 +287,11 @@ namespace SOLNOTEC.Devices
                         if (status == 401 || status == 403 || status == 422)
                         {
                             onInvalidLogin?.Invoke();
-                            onError?.Invoke(string.Format(ai.im(389863476), status));
+                            onError?.Invoke(string.Format(IntelliFireTexts.lookup(389863476), status));
                         }
                         else
                         {
-                            onError?.Invoke(string.Format(ai.im(389863875), status));
+                            onError?.Invoke(string.Format(IntelliFireTexts.lookup(389863875), status));
                         }
                     }
 
@@ -338,7 +338,7 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389863509), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389863509), ex);
             }
 
             return false;
@@ -346,7 +346,7 @@ namespace SOLNOTEC.Devices
 
         private IntelliFireFireplace createFireplace(string b, string d, string e, string g)
         {
-            onConsole?.Invoke(ai.im(389863836) + b + ai.im(389863807) + d + ai.im(389863656));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863836) + b + IntelliFireTexts.lookup(389863807) + d + IntelliFireTexts.lookup(389863656));
             IntelliFireFireplace item = new IntelliFireFireplace(this, b, d, e, g) { onException = onException };
             item.setConsole(onConsole);
 
@@ -355,7 +355,7 @@ namespace SOLNOTEC.Devices
 
         private void announce(IntelliFireFireplace b)
         {
-            onConsole?.Invoke(string.Format(ai.im(389863780), b.Name, b.isEstablished));
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863780), b.Name, b.isEstablished));
 
             if (!b.isEstablished)
             {
@@ -403,20 +403,20 @@ namespace SOLNOTEC.Devices
 
         internal void abq(SOLNOTECBaseDevice b)
         {
-            onConsole?.Invoke(string.Format(ai.im(389863758), b));
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863758), b));
             onUpdate?.Invoke(b);
         }
 
         internal bool abq(IntelliFireFireplace b, string d, long e)
         {
-            onConsole?.Invoke(string.Format(ai.im(389863725), b.Name, d, e));
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863725), b.Name, d, e));
 
             return Cloud.isSignedIn && Cloud.post(b.ID, d, e);
         }
 
         private void saveState()
         {
-            onConsole?.Invoke(ai.im(389863166));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863166));
 
             try
             {
@@ -425,20 +425,20 @@ namespace SOLNOTEC.Devices
                 foreach (IntelliFireFireplace fireplace in Fireplaces.Where(bb.acj.acx))
                 {
                     fireplaces.Add(new JObject {
-                        { ai.im(389863130), fireplace.ID },
-                        { ai.im(389863111), fireplace.Name },
-                        { ai.im(389863090), fireplace.Brand },
-                        { ai.im(389863102), fireplace.ApiKey },
-                        { ai.im(389863083), fireplace.Address },
-                        { ai.im(389863061), fireplace.State.featureFan ? 1 : 0 },
-                        { ai.im(389863043), fireplace.State.featureLight ? 1 : 0 },
-                        { ai.im(389863055), fireplace.State.featureThermostat ? 1 : 0 }
+                        { IntelliFireTexts.lookup(389863130), fireplace.ID },
+                        { IntelliFireTexts.lookup(389863111), fireplace.Name },
+                        { IntelliFireTexts.lookup(389863090), fireplace.Brand },
+                        { IntelliFireTexts.lookup(389863102), fireplace.ApiKey },
+                        { IntelliFireTexts.lookup(389863083), fireplace.Address },
+                        { IntelliFireTexts.lookup(389863061), fireplace.State.featureFan ? 1 : 0 },
+                        { IntelliFireTexts.lookup(389863043), fireplace.State.featureLight ? 1 : 0 },
+                        { IntelliFireTexts.lookup(389863055), fireplace.State.featureThermostat ? 1 : 0 }
                     });
                 }
 
                 string state = new JObject {
-                    { ai.im(389863036), userId },
-                    { ai.im(389863019), fireplaces }
+                    { IntelliFireTexts.lookup(389863036), userId },
+                    { IntelliFireTexts.lookup(389863019), fireplaces }
                 }.ToString(Newtonsoft.Json.Formatting.None);
 
                 if (state == saved)
@@ -451,13 +451,13 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389863166), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389863166), ex);
             }
         }
 
         private void loadState(string b)
         {
-            onConsole?.Invoke(ai.im(389863000) + b + ai.im(389863656));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863000) + b + IntelliFireTexts.lookup(389863656));
 
             if (string.IsNullOrEmpty(b))
             {
@@ -468,16 +468,16 @@ namespace SOLNOTEC.Devices
             {
                 JObject state = JObject.Parse(b);
                 setSaved(b);
-                setUserId((string)state[ai.im(389863036)] ?? string.Empty);
+                setUserId((string)state[IntelliFireTexts.lookup(389863036)] ?? string.Empty);
 
-                if (!(state[ai.im(389863019)] is JArray fireplaces))
+                if (!(state[IntelliFireTexts.lookup(389863019)] is JArray fireplaces))
                 {
                     return;
                 }
 
                 foreach (JToken entry in fireplaces)
                 {
-                    string id = (string)entry[ai.im(389863130)] ?? string.Empty;
+                    string id = (string)entry[IntelliFireTexts.lookup(389863130)] ?? string.Empty;
 
                     if (id == string.Empty)
                     {
@@ -493,19 +493,19 @@ namespace SOLNOTEC.Devices
                     }
 
                     IntelliFireFireplace fireplace = createFireplace(id,
-                        (string)entry[ai.im(389863111)] ?? string.Empty,
-                        (string)entry[ai.im(389863090)] ?? string.Empty,
-                        (string)entry[ai.im(389863102)] ?? string.Empty);
-                    string address = (string)entry[ai.im(389863083)] ?? string.Empty;
+                        (string)entry[IntelliFireTexts.lookup(389863111)] ?? string.Empty,
+                        (string)entry[IntelliFireTexts.lookup(389863090)] ?? string.Empty,
+                        (string)entry[IntelliFireTexts.lookup(389863102)] ?? string.Empty);
+                    string address = (string)entry[IntelliFireTexts.lookup(389863083)] ?? string.Empty;
 
                     if (isAddress(address))
                     {
                         fireplace.setAddress(address);
                     }
 
-                    fireplace.setFeatures(IntelliFireFireplace.readLong((JObject)entry, ai.im(389863061), 0L) != 0,
-                        IntelliFireFireplace.readLong((JObject)entry, ai.im(389863043), 0L) != 0,
-                        IntelliFireFireplace.readLong((JObject)entry, ai.im(389863055), 0L) != 0);
+                    fireplace.setFeatures(IntelliFireFireplace.readLong((JObject)entry, IntelliFireTexts.lookup(389863061), 0L) != 0,
+                        IntelliFireFireplace.readLong((JObject)entry, IntelliFireTexts.lookup(389863043), 0L) != 0,
+                        IntelliFireFireplace.readLong((JObject)entry, IntelliFireTexts.lookup(389863055), 0L) != 0);
 
                     lock (sync)
                     {
@@ -515,13 +515,13 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389862969), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389862969), ex);
             }
         }
 
         private void search()
         {
-            onConsole?.Invoke(ai.im(389862936));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862936));
 
             lock (searchSync)
             {
@@ -544,7 +544,7 @@ namespace SOLNOTEC.Devices
 
                         foreach (IPEndPoint target in SOLNOTECUdp.broadcastTargets(cSearchPort, onConsole, onException))
                         {
-                            broadcast.Send(ai.im(389863418), target.Address);
+                            broadcast.Send(IntelliFireTexts.lookup(389863418), target.Address);
                         }
 
                         stopping.WaitOne(Math.Max(1, discoverySeconds) * 1000);
@@ -578,7 +578,7 @@ namespace SOLNOTEC.Devices
                 }
                 catch (Exception ex)
                 {
-                    onException?.Invoke(ai.im(389862936), ex);
+                    onException?.Invoke(IntelliFireTexts.lookup(389862936), ex);
                 }
             }
         }
@@ -587,7 +587,7 @@ namespace SOLNOTEC.Devices
         {
             try
             {
-                string text = ((string)JObject.Parse(b)[ai.im(389863403)] ?? string.Empty).Trim();
+                string text = ((string)JObject.Parse(b)[IntelliFireTexts.lookup(389863403)] ?? string.Empty).Trim();
 
                 return isAddress(text) ? text : string.Empty;
             }
@@ -599,7 +599,7 @@ namespace SOLNOTEC.Devices
 
         private void identify(string b)
         {
-            onConsole?.Invoke(ai.im(389863376) + b);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863376) + b);
 
             try
             {
@@ -607,8 +607,8 @@ namespace SOLNOTEC.Devices
 
                 using (SOLNOTECHttp request = new SOLNOTECHttp(false, true) { onConsole = onConsole })
                 {
-                    request.Link(ai.im(389863346) + b + ai.im(389863356), 4, ai.im(389863332));
-                    string text = request.getString(ai.im(389863327), 1);
+                    request.Link(IntelliFireTexts.lookup(389863346) + b + IntelliFireTexts.lookup(389863356), 4, IntelliFireTexts.lookup(389863332));
+                    string text = request.getString(IntelliFireTexts.lookup(389863327), 1);
 
                     if (request.Response != null && request.Response.StatusCode == HttpStatusCode.OK && !string.IsNullOrEmpty(text))
                     {
@@ -620,7 +620,7 @@ namespace SOLNOTEC.Devices
 
                 if (iotDevId == string.Empty)
                 {
-                    onConsole?.Invoke(ai.im(389863306) + b + ai.im(389863248));
+                    onConsole?.Invoke(IntelliFireTexts.lookup(389863306) + b + IntelliFireTexts.lookup(389863248));
                     return;
                 }
 
@@ -633,7 +633,7 @@ namespace SOLNOTEC.Devices
 
                 if (fireplace == null)
                 {
-                    onConsole?.Invoke(ai.im(389863224) + b + ai.im(389863173) + iotDevId + ai.im(389862642));
+                    onConsole?.Invoke(IntelliFireTexts.lookup(389863224) + b + IntelliFireTexts.lookup(389863173) + iotDevId + IntelliFireTexts.lookup(389862642));
                     return;
                 }
 
@@ -645,19 +645,19 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389862637), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389862637), ex);
             }
         }
 
         public void Refresh()
         {
-            onConsole?.Invoke(ai.im(389862606));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862606));
             polling.PollNow();
         }
 
         internal void abr(IntelliFireFireplace b)
         {
-            onConsole?.Invoke(ai.im(389862569) + b.ID);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862569) + b.ID);
 
             ThreadPool.QueueUserWorkItem(delegate {
                 Thread.Sleep(1000);
@@ -667,7 +667,7 @@ namespace SOLNOTEC.Devices
 
         private void poll()
         {
-            onConsole?.Invoke(ai.im(389862542));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862542));
 
             try
             {
@@ -709,13 +709,13 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(ai.im(389862542), ex);
+                onException?.Invoke(IntelliFireTexts.lookup(389862542), ex);
             }
         }
 
         internal bool dxz(IntelliFireFireplace b)
         {
-            onConsole?.Invoke(ai.im(389862506) + b.ID);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862506) + b.ID);
             string before = b.ToString();
             string beforeLight = b.Light?.ToString();
             JObject state = b.readLocal();
@@ -723,7 +723,7 @@ namespace SOLNOTEC.Devices
 
             if (local && !string.Equals(IntelliFireFireplace.readIpAddress(state), b.ID, StringComparison.OrdinalIgnoreCase))
             {
-                onConsole?.Invoke(ai.im(389862474) + b.Address + ai.im(389862443));
+                onConsole?.Invoke(IntelliFireTexts.lookup(389862474) + b.Address + IntelliFireTexts.lookup(389862443));
                 b.setAddress(string.Empty);
                 state = null;
                 local = false;
@@ -771,7 +771,7 @@ namespace SOLNOTEC.Devices
 
         private void startPush(IntelliFireFireplace b)
         {
-            onConsole?.Invoke(ai.im(389862908) + b.Name);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862908) + b.Name);
 
             if (!usePush)
             {
@@ -799,12 +799,12 @@ namespace SOLNOTEC.Devices
                         announced.Remove(b.ID);
                     }
                 }
-            }) { IsBackground = true, Name = ai.im(389862878) + b.ID }.Start();
+            }) { IsBackground = true, Name = IntelliFireTexts.lookup(389862878) + b.ID }.Start();
         }
 
         private void pushLoop(IntelliFireFireplace b)
         {
-            onConsole?.Invoke(ai.im(389862861) + b.Name);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + b.Name);
 
             SOLNOTECHttp request = null;
             int failures = 0;
@@ -884,7 +884,7 @@ namespace SOLNOTEC.Devices
                 }
                 catch (Exception ex)
                 {
-                    onException?.Invoke(ai.im(389862830), ex);
+                    onException?.Invoke(IntelliFireTexts.lookup(389862830), ex);
 
                     if (stopping.WaitOne(30000))
                     {
@@ -893,7 +893,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            onConsole?.Invoke(ai.im(389862861) + b.Name + ai.im(389862794));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + b.Name + IntelliFireTexts.lookup(389862794));
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace SOLNOTEC.Devices
 {
     // The texts of the IntelliFire driver: wire names the module and the cloud agree on, and console and error messages
-    internal static class ai
+    internal static class IntelliFireTexts
     {
         private static readonly Dictionary<int, string> texts = new Dictionary<int, string>()
         {
@@ -178,7 +178,7 @@ namespace SOLNOTEC.Devices
             { 389859342, "power [{0}] pilot [{1}] hot [{2}] height [{3}] fan [{4}] light [{5}] thermostat [{6}] setpoint [{7}] temperature [{8}] timer [{9}] minutes left [{10}] errors [{11}]" }
         };
 
-        public static string im(int id)
+        public static string lookup(int id)
         {
             string text;
 
