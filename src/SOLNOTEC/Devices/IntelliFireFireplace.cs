@@ -38,8 +38,8 @@ namespace SOLNOTEC.Devices
             { 133, IntelliFireTexts.lookup(389861704) },
             { 134, IntelliFireTexts.lookup(389861695) },
             { 144, IntelliFireTexts.lookup(389861649) },
-            { 642, IntelliFireTexts.lookup(389861637) },
-            { 3269, IntelliFireTexts.lookup(389861117) }
+            { cErrorOffline, IntelliFireTexts.lookup(389861637) },
+            { cErrorEcmOffline, IntelliFireTexts.lookup(389861117) }
         };
 
         #endregion
@@ -231,7 +231,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(IntelliFireTexts.lookup(389861050) + Name + IntelliFireTexts.lookup(389860958) + device.ID);
 
-            controller.abq(device);
+            controller.update(device);
         }
 
         internal void setConsole(Action<string> handler)
@@ -304,7 +304,7 @@ namespace SOLNOTEC.Devices
             return defaultValue;
         }
 
-        internal static string readIpAddress(JObject payload)
+        internal static string readSerial(JObject payload)
         {
             if (payload == null) return String.Empty;
             return ((string)payload[IntelliFireTexts.lookup(389863130)] ?? String.Empty).Trim();
@@ -492,7 +492,7 @@ namespace SOLNOTEC.Devices
             lock (commandLock)
             {
                 bool accepted = sendLocal(name, value);
-                if (!accepted) accepted = controller.abq(this, cloudName, value); // Cloud command fallback
+                if (!accepted) accepted = controller.cloudCommand(this, cloudName, value); // Cloud command fallback
 
                 if (!accepted)
                 {
@@ -509,8 +509,8 @@ namespace SOLNOTEC.Devices
 
         private void notify()
         {
-            controller.abq(this);       // Device state change
-            controller.abr(this);       // Request HTTP update
+            controller.update(this);    // Device state change
+            controller.readSoon(this);  // Request HTTP update
         }
 
         public override void setClose()
@@ -580,7 +580,7 @@ namespace SOLNOTEC.Devices
             value = Math.Max(0, Math.Min(cMaxLight, value));
             if (!sendCommand(IntelliFireTexts.lookup(389863043), IntelliFireTexts.lookup(389863043), value)) return false;
 
-            controller.abr(this);
+            controller.readSoon(this);
 
             return true;
         }
@@ -617,7 +617,7 @@ namespace SOLNOTEC.Devices
                 // Stage it locally and hold it ahead of the next poll
                 setpoint.value = temp;
                 setpointHeld = true;
-                controller.abq(this);
+                controller.update(this);
                 return;
             }
 

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace SOLNOTEC.Devices
 {
-    public partial class SOLNOTECIntelliFire : SOLNOTECBaseActions
+    public class SOLNOTECIntelliFire : SOLNOTECBaseActions
     {
         public const string cSearch = "IFT-search";
         public const int cSearchPort = 3785;
@@ -63,9 +63,9 @@ namespace SOLNOTEC.Devices
 
         public IntelliFireCloud Cloud => cloud;
 
-        private void setCloud(IntelliFireCloud b)
+        private void setCloud(IntelliFireCloud newValue)
         {
-            cloud = b;
+            cloud = newValue;
         }
 
         public string cloudUrl
@@ -118,16 +118,16 @@ namespace SOLNOTEC.Devices
 
         public string userId => cloudUserId;
 
-        private void setUserId(string b)
+        private void setUserId(string newValue)
         {
-            cloudUserId = b;
+            cloudUserId = newValue;
         }
 
         public string saved => savedState;
 
-        private void setSaved(string b)
+        private void setSaved(string newValue)
         {
-            savedState = b;
+            savedState = newValue;
         }
 
         public override void Dispose()
@@ -189,13 +189,13 @@ namespace SOLNOTEC.Devices
                 Cloud.onException = onException;
                 Cloud.Link(login, password, cloudUrl);
 
-                List<string> diagnosticAddresses = (addresses ?? new string[0])
-                    .Select(bb.acj.acv)
-                    .Where(bb.acj.dya)
+                List<string> givenAddresses = (addresses ?? new string[0])
+                    .Select(address => (address ?? string.Empty).Trim())
+                    .Where(address => address != string.Empty)
                     .Distinct()
                     .ToList();
 
-                foreach (string address in diagnosticAddresses.Where(bb.acj.acw))
+                foreach (string address in givenAddresses.Where(item => !isAddress(item)))
                 {
                     onConsole?.Invoke(IntelliFireTexts.lookup(389863632) + address + IntelliFireTexts.lookup(389863602));
                     onInvalidIP?.Invoke();
@@ -203,7 +203,7 @@ namespace SOLNOTEC.Devices
 
                 lock (sync)
                 {
-                    fixedAddresses = diagnosticAddresses.Where(isAddress).ToList();
+                    fixedAddresses = givenAddresses.Where(isAddress).ToList();
                 }
 
                 loadState(saved);
@@ -219,14 +219,14 @@ namespace SOLNOTEC.Devices
 
                 foreach (IntelliFireFireplace fireplace in Fireplaces)
                 {
-                    dxz(fireplace);
+                    read(fireplace);
                 }
 
                 search();
 
-                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(bb.acj.acv))
+                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(item => item.isLocal))
                 {
-                    dxz(fireplace);
+                    read(fireplace);
                 }
 
                 lock (sync)
@@ -245,7 +245,7 @@ namespace SOLNOTEC.Devices
                 }
 
                 isLinked = true;
-                isOnline = Fireplaces.Any(bb.acj.acw);
+                isOnline = Fireplaces.Any(item => item.isAvailable);
                 polling.Start(Math.Max(30, pollingSeconds));
             }
             catch (Exception ex)
@@ -258,9 +258,9 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private static bool isAddress(string b)
+        private static bool isAddress(string text)
         {
-            string[] parts = (b ?? string.Empty).Split(new[] { ':' });
+            string[] parts = (text ?? string.Empty).Split(new[] { ':' });
             int port;
             if (parts.Length > 2 || !IPAddress.TryParse(parts[0], out _))
             {
@@ -344,20 +344,20 @@ namespace SOLNOTEC.Devices
             return false;
         }
 
-        private IntelliFireFireplace createFireplace(string b, string d, string e, string g)
+        private IntelliFireFireplace createFireplace(string serial, string name, string brand, string apiKey)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389863836) + b + IntelliFireTexts.lookup(389863807) + d + IntelliFireTexts.lookup(389863656));
-            IntelliFireFireplace item = new IntelliFireFireplace(this, b, d, e, g) { onException = onException };
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863836) + serial + IntelliFireTexts.lookup(389863807) + name + IntelliFireTexts.lookup(389863656));
+            IntelliFireFireplace item = new IntelliFireFireplace(this, serial, name, brand, apiKey) { onException = onException };
             item.setConsole(onConsole);
 
             return item;
         }
 
-        private void announce(IntelliFireFireplace b)
+        private void announce(IntelliFireFireplace fireplace)
         {
-            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863780), b.Name, b.isEstablished));
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863780), fireplace.Name, fireplace.isEstablished));
 
-            if (!b.isEstablished)
+            if (!fireplace.isEstablished)
             {
                 return;
             }
@@ -372,25 +372,25 @@ namespace SOLNOTEC.Devices
                     return;
                 }
 
-                addFireplace = announced.Add(b.ID);
+                addFireplace = announced.Add(fireplace.ID);
 
-                if (b.State.featureLight && b.Light == null)
+                if (fireplace.State.featureLight && fireplace.Light == null)
                 {
-                    b.setLight(new IntelliFireLight(b) { onConsole = onConsole, onException = onException });
-                    b.Light.setLevel(b.State.light);
+                    fireplace.setLight(new IntelliFireLight(fireplace) { onConsole = onConsole, onException = onException });
+                    fireplace.Light.setLevel(fireplace.State.light);
                 }
 
-                addLight = b.Light != null && announced.Add(b.Light.ID);
+                addLight = fireplace.Light != null && announced.Add(fireplace.Light.ID);
             }
 
             if (addFireplace)
             {
-                onAdd?.Invoke(b);
+                onAdd?.Invoke(fireplace);
             }
 
             if (addLight)
             {
-                onAdd?.Invoke(b.Light);
+                onAdd?.Invoke(fireplace.Light);
             }
 
             if (addFireplace || addLight)
@@ -398,20 +398,20 @@ namespace SOLNOTEC.Devices
                 saveState();
             }
 
-            startPush(b);
+            startPush(fireplace);
         }
 
-        internal void abq(SOLNOTECBaseDevice b)
+        internal void update(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863758), b));
-            onUpdate?.Invoke(b);
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863758), device));
+            onUpdate?.Invoke(device);
         }
 
-        internal bool abq(IntelliFireFireplace b, string d, long e)
+        internal bool cloudCommand(IntelliFireFireplace fireplace, string command, long value)
         {
-            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863725), b.Name, d, e));
+            onConsole?.Invoke(string.Format(IntelliFireTexts.lookup(389863725), fireplace.Name, command, value));
 
-            return Cloud.isSignedIn && Cloud.post(b.ID, d, e);
+            return Cloud.isSignedIn && Cloud.post(fireplace.ID, command, value);
         }
 
         private void saveState()
@@ -422,7 +422,7 @@ namespace SOLNOTEC.Devices
             {
                 JArray fireplaces = new JArray();
 
-                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(bb.acj.acx))
+                foreach (IntelliFireFireplace fireplace in Fireplaces.Where(item => item.isEstablished))
                 {
                     fireplaces.Add(new JObject {
                         { IntelliFireTexts.lookup(389863130), fireplace.ID },
@@ -455,19 +455,19 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void loadState(string b)
+        private void loadState(string text)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389863000) + b + IntelliFireTexts.lookup(389863656));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863000) + text + IntelliFireTexts.lookup(389863656));
 
-            if (string.IsNullOrEmpty(b))
+            if (string.IsNullOrEmpty(text))
             {
                 return;
             }
 
             try
             {
-                JObject state = JObject.Parse(b);
-                setSaved(b);
+                JObject state = JObject.Parse(text);
+                setSaved(text);
                 setUserId((string)state[IntelliFireTexts.lookup(389863036)] ?? string.Empty);
 
                 if (!(state[IntelliFireTexts.lookup(389863019)] is JArray fireplaces))
@@ -564,11 +564,11 @@ namespace SOLNOTEC.Devices
                         all.AddRange(fixedAddresses);
                     }
 
-                    all.AddRange(Fireplaces.Select(bb.acj.dyb).Where(bb.acj.acx));
+                    all.AddRange(Fireplaces.Select(item => item.Address).Where(address => !string.IsNullOrEmpty(address)));
 
                     List<string> searchable = Fireplaces
-                        .Where(bb.acj.acy)
-                        .Select(bb.acj.dyc)
+                        .Where(item => item.isLocal && item.getReachable())
+                        .Select(item => item.Address)
                         .ToList();
 
                     foreach (string address in all.Distinct().Where(item => isAddress(item) && !searchable.Contains(item)))
@@ -583,11 +583,11 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private string replyAddress(string b)
+        private string replyAddress(string reply)
         {
             try
             {
-                string text = ((string)JObject.Parse(b)[IntelliFireTexts.lookup(389863403)] ?? string.Empty).Trim();
+                string text = ((string)JObject.Parse(reply)[IntelliFireTexts.lookup(389863403)] ?? string.Empty).Trim();
 
                 return isAddress(text) ? text : string.Empty;
             }
@@ -597,9 +597,9 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void identify(string b)
+        private void identify(string address)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389863376) + b);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389863376) + address);
 
             try
             {
@@ -607,7 +607,7 @@ namespace SOLNOTEC.Devices
 
                 using (SOLNOTECHttp request = new SOLNOTECHttp(false, true) { onConsole = onConsole })
                 {
-                    request.Link(IntelliFireTexts.lookup(389863346) + b + IntelliFireTexts.lookup(389863356), 4, IntelliFireTexts.lookup(389863332));
+                    request.Link(IntelliFireTexts.lookup(389863346) + address + IntelliFireTexts.lookup(389863356), 4, IntelliFireTexts.lookup(389863332));
                     string text = request.getString(IntelliFireTexts.lookup(389863327), 1);
 
                     if (request.Response != null && request.Response.StatusCode == HttpStatusCode.OK && !string.IsNullOrEmpty(text))
@@ -616,11 +616,11 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                string iotDevId = IntelliFireFireplace.readIpAddress(result);
+                string serial = IntelliFireFireplace.readSerial(result);
 
-                if (iotDevId == string.Empty)
+                if (serial == string.Empty)
                 {
-                    onConsole?.Invoke(IntelliFireTexts.lookup(389863306) + b + IntelliFireTexts.lookup(389863248));
+                    onConsole?.Invoke(IntelliFireTexts.lookup(389863306) + address + IntelliFireTexts.lookup(389863248));
                     return;
                 }
 
@@ -628,18 +628,18 @@ namespace SOLNOTEC.Devices
 
                 lock (sync)
                 {
-                    fireplace = fireplaceList.FirstOrDefault(item => item.ID == iotDevId);
+                    fireplace = fireplaceList.FirstOrDefault(item => item.ID == serial);
                 }
 
                 if (fireplace == null)
                 {
-                    onConsole?.Invoke(IntelliFireTexts.lookup(389863224) + b + IntelliFireTexts.lookup(389863173) + iotDevId + IntelliFireTexts.lookup(389862642));
+                    onConsole?.Invoke(IntelliFireTexts.lookup(389863224) + address + IntelliFireTexts.lookup(389863173) + serial + IntelliFireTexts.lookup(389862642));
                     return;
                 }
 
-                if (fireplace.Address != b)
+                if (fireplace.Address != address)
                 {
-                    fireplace.setAddress(b);
+                    fireplace.setAddress(address);
                     saveState();
                 }
             }
@@ -655,13 +655,13 @@ namespace SOLNOTEC.Devices
             polling.PollNow();
         }
 
-        internal void abr(IntelliFireFireplace b)
+        internal void readSoon(IntelliFireFireplace fireplace)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389862569) + b.ID);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862569) + fireplace.ID);
 
             ThreadPool.QueueUserWorkItem(delegate {
                 Thread.Sleep(1000);
-                dxz(b);
+                read(fireplace);
             });
         }
 
@@ -680,7 +680,7 @@ namespace SOLNOTEC.Devices
 
                 List<IntelliFireFireplace> fireplaces = Fireplaces;
 
-                if (pollCount % cSearchEvery == 0 || (pollCount % cSearchSoon == 0 && fireplaces.Any(bb.acj.acz)))
+                if (pollCount % cSearchEvery == 0 || (pollCount % cSearchSoon == 0 && fireplaces.Any(item => !item.isLocal)))
                 {
                     search();
                     fireplaces = Fireplaces;
@@ -690,7 +690,7 @@ namespace SOLNOTEC.Devices
 
                 foreach (IntelliFireFireplace fireplace in fireplaces)
                 {
-                    if (dxz(fireplace))
+                    if (read(fireplace))
                     {
                         updated += 1;
                     }
@@ -713,65 +713,65 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        internal bool dxz(IntelliFireFireplace b)
+        internal bool read(IntelliFireFireplace fireplace)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389862506) + b.ID);
-            string before = b.ToString();
-            string beforeLight = b.Light?.ToString();
-            JObject state = b.readLocal();
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862506) + fireplace.ID);
+            string before = fireplace.ToString();
+            string beforeLight = fireplace.Light?.ToString();
+            JObject state = fireplace.readLocal();
             bool local = state != null;
 
-            if (local && !string.Equals(IntelliFireFireplace.readIpAddress(state), b.ID, StringComparison.OrdinalIgnoreCase))
+            if (local && !string.Equals(IntelliFireFireplace.readSerial(state), fireplace.ID, StringComparison.OrdinalIgnoreCase))
             {
-                onConsole?.Invoke(IntelliFireTexts.lookup(389862474) + b.Address + IntelliFireTexts.lookup(389862443));
-                b.setAddress(string.Empty);
+                onConsole?.Invoke(IntelliFireTexts.lookup(389862474) + fireplace.Address + IntelliFireTexts.lookup(389862443));
+                fireplace.setAddress(string.Empty);
                 state = null;
                 local = false;
             }
 
             if (state == null && Cloud.isSignedIn)
             {
-                state = Cloud.poll(b.ID);
+                state = Cloud.poll(fireplace.ID);
             }
 
             bool success = state != null;
 
             if (state != null)
             {
-                b.setFailCount(0);
-                b.setReachable(true);
-                b.applyPayload(state, local);
+                fireplace.setFailCount(0);
+                fireplace.setReachable(true);
+                fireplace.applyPayload(state, local);
             }
             else
             {
-                b.setFailCount(b.getFailCount() + 1);
+                fireplace.setFailCount(fireplace.getFailCount() + 1);
 
-                if (b.getFailCount() >= missedPolls)
+                if (fireplace.getFailCount() >= missedPolls)
                 {
-                    b.setReachable(false);
+                    fireplace.setReachable(false);
                 }
 
-                b.updateAvailability();
+                fireplace.updateAvailability();
             }
 
-            announce(b);
+            announce(fireplace);
 
-            if (b.ToString() != before)
+            if (fireplace.ToString() != before)
             {
-                abq(b);
+                update(fireplace);
             }
 
-            if (b.Light != null && beforeLight != null && b.Light.ToString() != beforeLight)
+            if (fireplace.Light != null && beforeLight != null && fireplace.Light.ToString() != beforeLight)
             {
-                abq(b.Light);
+                update(fireplace.Light);
             }
 
             return success;
         }
 
-        private void startPush(IntelliFireFireplace b)
+        private void startPush(IntelliFireFireplace fireplace)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389862908) + b.Name);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862908) + fireplace.Name);
 
             if (!usePush)
             {
@@ -780,7 +780,7 @@ namespace SOLNOTEC.Devices
 
             lock (sync)
             {
-                if (!pushing.Add(b.ID))
+                if (!pushing.Add(fireplace.ID))
                 {
                     return;
                 }
@@ -789,22 +789,22 @@ namespace SOLNOTEC.Devices
             new Thread(() => {
                 try
                 {
-                    pushLoop(b);
+                    pushLoop(fireplace);
                 }
                 finally
                 {
                     lock (sync)
                     {
-                        pushing.Remove(b.ID);
-                        announced.Remove(b.ID);
+                        pushing.Remove(fireplace.ID);
+                        announced.Remove(fireplace.ID);
                     }
                 }
-            }) { IsBackground = true, Name = IntelliFireTexts.lookup(389862878) + b.ID }.Start();
+            }) { IsBackground = true, Name = IntelliFireTexts.lookup(389862878) + fireplace.ID }.Start();
         }
 
-        private void pushLoop(IntelliFireFireplace b)
+        private void pushLoop(IntelliFireFireplace fireplace)
         {
-            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + b.Name);
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + fireplace.Name);
 
             SOLNOTECHttp request = null;
             int failures = 0;
@@ -825,7 +825,7 @@ namespace SOLNOTEC.Devices
 
                     if (request == null)
                     {
-                        request = Cloud.createClient(61);
+                        request = Cloud.createClient(IntelliFireCloud.cLongPoll);
 
                         lock (requests)
                         {
@@ -835,28 +835,28 @@ namespace SOLNOTEC.Devices
 
                     DateTime started = DateTime.UtcNow;
                     JObject state;
-                    int status = Cloud.longPoll(request, b.ID, out state);
+                    int status = Cloud.longPoll(request, fireplace.ID, out state);
                     int elapsed = (int)(DateTime.UtcNow - started).TotalSeconds;
                     int waitSeconds = Math.Max(0, cPushGap - elapsed);
 
                     if (status == 200 && state != null)
                     {
                         failures = 0;
-                        string before = b.ToString();
-                        string beforeLight = b.Light?.ToString();
-                        b.setFailCount(0);
-                        b.setReachable(true);
-                        b.applyPayload(state, false);
-                        announce(b);
+                        string before = fireplace.ToString();
+                        string beforeLight = fireplace.Light?.ToString();
+                        fireplace.setFailCount(0);
+                        fireplace.setReachable(true);
+                        fireplace.applyPayload(state, false);
+                        announce(fireplace);
 
-                        if (b.ToString() != before)
+                        if (fireplace.ToString() != before)
                         {
-                            abq(b);
+                            update(fireplace);
                         }
 
-                        if (b.Light != null && beforeLight != null && b.Light.ToString() != beforeLight)
+                        if (fireplace.Light != null && beforeLight != null && fireplace.Light.ToString() != beforeLight)
                         {
-                            abq(b.Light);
+                            update(fireplace.Light);
                         }
                     }
                     else if (status == (int)HttpStatusCode.RequestTimeout && elapsed >= cPushGap)
@@ -893,7 +893,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + b.Name + IntelliFireTexts.lookup(389862794));
+            onConsole?.Invoke(IntelliFireTexts.lookup(389862861) + fireplace.Name + IntelliFireTexts.lookup(389862794));
         }
     }
 }
