@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
         private readonly bool mocking = false;
         private string prevConfig;
 
-        private string prevHost = string.Empty;
+        private string prevUsername = string.Empty;
         private bool withAdvanced;
 
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources) : base(args, resources, deviceSettings, "Intellifire_Gen_4", "Connects to IntelliFire V4 Fireplace and Accessories.")
@@ -63,9 +63,7 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
         private void addStepForIO()
         {
             onConsole?.Invoke($"Add IO ...");
-            CPLLCIO fireplaceKeys = new CPLLCIO(GetConfigurationItemProvider(), GetConfigurationItemProviderEventSource());
-
-            ioKeys = fireplaceKeys;
+            ioKeys = new CPLLCIO(GetConfigurationItemProvider(), GetConfigurationItemProviderEventSource());
 
             if (console)
             {
@@ -113,13 +111,13 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
             fireplaceIO.setConsole(onConsole);
         }
 
-        private void Saved(string ip)
+        private void Saved(string state)
         {
             onConsole?.Invoke($"Saved Current ...");
 
             try
             {
-                ioKeys.storeSaved("Initialized", prevHost + "\n" + ip, ConfigurationController);
+                ioKeys.storeSaved("Initialized", prevUsername + "\n" + state, ConfigurationController);
             }
             catch (Exception ex)
             {
@@ -127,7 +125,7 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
             }
         }
 
-        private string pullInit(string ip)
+        private string pullInit(string username)
         {
             onConsole?.Invoke($"Pulling Initialized...");
 
@@ -135,7 +133,7 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
 
             int index = item.IndexOf('\n');
 
-            if (index <= 0 || !item.Substring(0, index).Equals(ip, StringComparison.OrdinalIgnoreCase))
+            if (index <= 0 || !item.Substring(0, index).Equals(username, StringComparison.OrdinalIgnoreCase))
             {
                 return string.Empty;
             }
@@ -158,17 +156,17 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
                 // On Next For First Tine Only
                 if ((action == DataDrivenConfigurationController.ApplyConfigurationAction.Initial || (action == DataDrivenConfigurationController.ApplyConfigurationAction.NextStep && stepId == "Connect To Fireplace")) && Errors.Count == 0)
                 {
-                    string host = (ioKeys.getString("IPAddressKey") ?? string.Empty).Trim();
-                    string localKey = ioKeys.getString("LocalAPIKeyKey") ?? string.Empty;
-                    string advacned = (ioKeys.getString("AdvancedSetupKey") ?? string.Empty).Trim();
+                    string username = (ioKeys.getString("IPAddressKey") ?? string.Empty).Trim();
+                    string password = ioKeys.getString("LocalAPIKeyKey") ?? string.Empty;
+                    string advanced = (ioKeys.getString("AdvancedSetupKey") ?? string.Empty).Trim();
                     string url = mocking ? (ioKeys.getString("MockUrlKey") ?? string.Empty).Trim() : string.Empty;
 
-                    string checkHost = host + ",\t" + localKey + ",\t" + advacned + ",\t" + url;
+                    string config = username + ",\t" + password + ",\t" + advanced + ",\t" + url;
 
-                    if (checkHost != prevConfig)
+                    if (config != prevConfig)
                     {
-                        prevConfig = checkHost;
-                        addNewDevice(host, localKey, advacned, url);
+                        prevConfig = config;
+                        addNewDevice(username, password, advanced, url);
 
                         if (Errors.Count != 0)
                         {
@@ -187,16 +185,16 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
             return handleApplyConfigurationItemsReturn();
         }
 
-        private void addNewDevice(string ip, string localKey, string hostInfo, string url)
+        private void addNewDevice(string username, string password, string advanced, string url)
         {
-            onConsole?.Invoke($"Add New\t{ip},\t{hostInfo},\t{url}...");
+            onConsole?.Invoke($"Add New\t{username},\t{advanced},\t{url}...");
 
             try
             {
-                prevHost = ip;
+                prevUsername = username;
                 fireplaceIO.cloudUrl = url;
-                IEnumerable<string> keyInfo = (from x in hostInfo.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries) select x);
-                fireplaceIO.Link(ip, localKey, keyInfo, pullInit(ip));
+                IEnumerable<string> addresses = advanced.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                fireplaceIO.Link(username, password, addresses, pullInit(username));
             }
             catch (Exception ex)
             {
@@ -228,12 +226,12 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
                         return;
                     }
 
-                    IntelliFireFireplace info = device as IntelliFireFireplace;
+                    IntelliFireFireplace fireplace = device as IntelliFireFireplace;
                     IntelliFireLight light = device as IntelliFireLight;
 
-                    if (info != null)
+                    if (fireplace != null)
                     {
-                        CPLLCSDKPairedFirePlace control = new CPLLCSDKPairedFirePlace(this, info, console);
+                        CPLLCSDKPairedFirePlace control = new CPLLCSDKPairedFirePlace(this, fireplace, console);
                         establishPairedDevice(control, device, control.UxCategory);
                     }
                     else if (light != null)
