@@ -25,7 +25,7 @@ namespace SOLNOTEC.Support
         bool handshakeReceived = false;
         readonly object locked = new Object();
         DateTime expiration = DateTime.MaxValue; public DateTime expires { get { return expiration; } }
-        void expires_Set(DateTime value) { expiration = value; }
+        void setExpires(DateTime value) { expiration = value; }
 
         //--------------------------------
         //event handlers
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Support
                 if (!string.IsNullOrEmpty(accessToken)) { request += (request.Contains("?") ? "&" : "?") + "access_token=" + Uri.EscapeDataString(accessToken); }
 
                 long expiration_utc = ((long?)SOLNOTECAzureB2C.claims(accessToken)["exp"]).GetValueOrDefault();
-                expires_Set(expiration_utc > 0 ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expiration_utc) : DateTime.UtcNow.AddMinutes(55));
+                setExpires(expiration_utc > 0 ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(expiration_utc) : DateTime.UtcNow.AddMinutes(55));
 
                 var ws_created = new CPLLCWS();
 

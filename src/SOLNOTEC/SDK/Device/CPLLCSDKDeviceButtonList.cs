@@ -9,13 +9,13 @@ namespace SOLNOTEC.SDK.Device
     {
         public Action<string> onConsole;
 
-        protected readonly SOLNOTECListButtonsDevice cpp;
+        protected readonly SOLNOTECListButtonsDevice device;
         protected readonly object objExtension;
         protected readonly CPLLCSDKExtensionUIButtonList _list;
 
         public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
         {
-            cpp = device;
+            this.device = device;
             objExtension = this;
             onConsole = owner?.isTesting ?? true ? device.onConsole : null;
             _list = newList(item, number);
@@ -23,8 +23,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{cpp.Name} CPLLCSDKDeviceButtonList newList {item} {number}");
-            return new CPLLCSDKExtensionUIButtonList(objExtension, cpp.coverType, 100, item, number);
+            onConsole?.Invoke($"{device.Name} CPLLCSDKDeviceButtonList newList {item} {number}");
+            return new CPLLCSDKExtensionUIButtonList(objExtension, device.coverType, 100, item, number);
         }
     }
 }

@@ -17,8 +17,8 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{cpp.Name} CPLLCSDKDeviceListInterlock Evoke newList {item} {number}");
-            return new CPLLCSDKExtensionUIListInterlock(objExtension, cpp.coverType, 100, item, number);
+            onConsole?.Invoke($"{device.Name} CPLLCSDKDeviceListInterlock Evoke newList {item} {number}");
+            return new CPLLCSDKExtensionUIListInterlock(objExtension, device.coverType, 100, item, number);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void setMode(string mode)
         {
-            onConsole?.Invoke($"{cpp.Name} CPLLCSDKDeviceListInterlock setMode {mode}");
+            onConsole?.Invoke($"{device.Name} CPLLCSDKDeviceListInterlock setMode {mode}");
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

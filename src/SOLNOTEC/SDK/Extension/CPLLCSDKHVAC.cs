@@ -37,9 +37,9 @@ namespace SOLNOTEC.SDK.Extension
             }
         }
 
-        private void setDevice(CPLLCHVACDevice b)
+        private void setDevice(CPLLCHVACDevice newValue)
         {
-            device = b;
+            device = newValue;
         }
 
         private ICPLLCOwner getOwner()
@@ -47,9 +47,9 @@ namespace SOLNOTEC.SDK.Extension
             return owner;
         }
 
-        private void setOwner(ICPLLCOwner b)
+        private void setOwner(ICPLLCOwner newValue)
         {
-            owner = b;
+            owner = newValue;
         }
 
         private Action<string> getConsole()

@@ -10,7 +10,7 @@ namespace SOLNOTEC.SDK.Misc
     // The driver's configuration: its steps and items, the values the host applies, and saved values the host keeps
     public class CPLLCIO
     {
-        public const string s3 = "Learn More";
+        public const string cLearnMore = "Learn More";
 
         public Action<string> onConsole;
         public Action<string, Exception> onException;
@@ -40,8 +40,8 @@ namespace SOLNOTEC.SDK.Misc
         public void addLM(string url)
         {
             onConsole?.Invoke("CPLLCIO addLM " + url);
-            Args.Definition.Steps.Add(new ConfigurationStep { Id = s3 });
-            Args.Definition.Items.Add(new ConfigurationItem { Key = "LearnMoreKey", StepId = s3, Type = "Link", Default = url });
+            Args.Definition.Steps.Add(new ConfigurationStep { Id = cLearnMore });
+            Args.Definition.Items.Add(new ConfigurationItem { Key = "LearnMoreKey", StepId = cLearnMore, Type = "Link", Default = url });
         }
 
         public void addString(string key, string label, string defaultValue, string hint, bool required, bool secret)

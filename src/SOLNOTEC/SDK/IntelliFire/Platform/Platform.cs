@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.IntelliFire.Platform
 
             try
             {
-                if (stepId == CPLLCIO.s3)
+                if (stepId == CPLLCIO.cLearnMore)
                 {
                     return null;
                 }
