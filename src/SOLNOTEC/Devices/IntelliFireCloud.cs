@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Support;
 
@@ -27,7 +28,7 @@ namespace SOLNOTEC.Devices
     // session cookies captured at sign-in, replayed on every later client
     private static readonly string[] cookieNames = { "user_id", "session", "GCLB" };
     private readonly object signalLock = new object();
-    private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> cookies = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+    private readonly List<KeyValuePair<string, string>> cookies = new List<KeyValuePair<string, string>>();
 
     public IntelliFireCloud()
     {
@@ -95,7 +96,7 @@ namespace SOLNOTEC.Devices
             return false;
 
           client.ClearCookies();
-          client.postString("/api/user/sign_in", "user_id=" + System.Uri.EscapeDataString(userName) + "&password=" + System.Uri.EscapeDataString(passWord), null, cForm);
+          client.postString("/api/user/sign_in", "user_id=" + Uri.EscapeDataString(userName) + "&password=" + Uri.EscapeDataString(passWord), null, cForm);
           lastStatus = status(client);
           if (lastStatus != 204 && lastStatus != 200)
           {
@@ -109,9 +110,9 @@ namespace SOLNOTEC.Devices
             cookies.Clear();
             foreach (string name in cookieNames)
             {
-              System.Collections.Generic.KeyValuePair<string, string> kvp = client.GetCookie(name);
+              KeyValuePair<string, string> kvp = client.GetCookie(name);
               if (!string.IsNullOrEmpty(kvp.Value))
-                cookies.Add(new System.Collections.Generic.KeyValuePair<string, string>(name, kvp.Value));
+                cookies.Add(new KeyValuePair<string, string>(name, kvp.Value));
               if (name == "user_id")
                 userId = kvp.Value ?? string.Empty;
             }
@@ -167,7 +168,7 @@ namespace SOLNOTEC.Devices
     }
 
     // the fireplaces linked to the account, one record per unit with its device key
-    public System.Collections.Generic.List<IntelliFireEntry> fireplaces()
+    public List<IntelliFireEntry> fireplaces()
     {
       onConsole?.Invoke("SOLNOTEC.IntelliFire fireplaces");
       try
@@ -176,7 +177,7 @@ namespace SOLNOTEC.Devices
         if (body == string.Empty)
           return null;
 
-        System.Collections.Generic.List<IntelliFireEntry> list = new System.Collections.Generic.List<IntelliFireEntry>();
+        List<IntelliFireEntry> list = new List<IntelliFireEntry>();
         JArray locations = JObject.Parse(body)["locations"] as JArray;
         if (locations is null)
           return list;
@@ -187,7 +188,7 @@ namespace SOLNOTEC.Devices
           if (locationId == string.Empty)
             continue;
 
-          string detail = get("/api/location/" + System.Uri.EscapeDataString(locationId));
+          string detail = get("/api/location/" + Uri.EscapeDataString(locationId));
           if (detail == string.Empty)
             return null;
 

@@ -183,7 +183,7 @@ namespace SOLNOTEC.Support
                 timer(resumeValue);       //cancel current timer, setup new timer at current resume value
             }
 
-            ThreadPool.QueueUserWorkItem(new WaitCallback(pollQueued));
+            ThreadPool.QueueUserWorkItem(pollQueued);
         }
 
         public void Failed()
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Support
 
             int current = generation;
 
-            activeTimer = new SOLNOTECTimer(delegate { elapsed(current); }, (double)resume, true, false);
+            activeTimer = new SOLNOTECTimer(delegate { elapsed(current); }, resume, true, false);
 
             return current;
         }

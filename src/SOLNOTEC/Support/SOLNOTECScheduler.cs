@@ -60,13 +60,13 @@ namespace SOLNOTEC.Support
         //--------------------------------
         //operation handlers
 
-        public System.Action<String> onConsole = null;                 //debug console handler
-        public System.Action<String, Exception> onException = null;    //exception handler
+        public Action<String> onConsole = null;                 //debug console handler
+        public Action<String, Exception> onException = null;    //exception handler
 
-        public System.Action<DateTime> onEventTriggered = null;        //called once per fired event with its time truncated to the minute, before onEventFired
-        public System.Action<SOLNOTECScheduleEvent> onEventFired = null;  //called once per upcoming event
-        public System.Action<SOLNOTECScheduleEvent> onEventMissed = null; //called once per missed event (bounding window exceeded)
-        public System.Action<TimeSpan> onClockChanged = null;          //called when a clock change is detected
+        public Action<DateTime> onEventTriggered = null;        //called once per fired event with its time truncated to the minute, before onEventFired
+        public Action<SOLNOTECScheduleEvent> onEventFired = null;  //called once per upcoming event
+        public Action<SOLNOTECScheduleEvent> onEventMissed = null; //called once per missed event (bounding window exceeded)
+        public Action<TimeSpan> onClockChanged = null;          //called when a clock change is detected
 
         //--------------------------------
         //queue management
@@ -83,8 +83,7 @@ namespace SOLNOTEC.Support
 
                 //if a fire is already dispatched it stops on its own generation snapshot mismatch
                 generation++;
-                var current = timer;
-                if (current != null) { current.Change(Timeout.Infinite, Timeout.Infinite); }
+                if (timer != null) { timer.Change(Timeout.Infinite, Timeout.Infinite); }
             }
         }
 
@@ -160,9 +159,8 @@ namespace SOLNOTEC.Support
 
                     upcomingList.Clear();
 
-                    int missedCount;
                     DateTime nowUtc = DateTime.UtcNow;
-                    missedCount = 0;
+                    int missedCount = 0;
 
                     foreach (var evtItem in eventsList)
                     {
